@@ -1,0 +1,14 @@
+namespace QUAROTRO.Core.Gdat;
+
+/// <summary>
+/// Person identity snapshot.
+/// </summary>
+public sealed record PersonIdentity(
+	long Id,
+	string PersonGuid,
+	string Name,
+	bool IsTreeAncestor,
+	string Sex,
+	int? BirthYear,
+	int? DeathYear
+);
