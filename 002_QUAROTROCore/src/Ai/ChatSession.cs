@@ -1,8 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using QUAROTRO.Core.Anonymize;
-using QUAROTRO.Core.Anonymize.Deanonymizer;
-using QUAROTRO.Core.Anonymize.Scrubber;
+using static QUAROTRO.Core.Anonymize.Deanonymizer;
 using QUAROTRO.Core.Tools;
 
 namespace QUAROTRO.Core.Ai;

@@ -1,4 +1,5 @@
 using QUAROTRO.Core.Anonymize;
+using QUAROTRO.Core.Gdat;
 
 namespace QUAROTRO.Core.Ai;
 
@@ -13,10 +14,11 @@ public static class SystemPromptBuilder
     /// literal. The tool names and parameters in this text must match the tool names the model is
     /// given.
     /// </summary>
-    public static string Build(RedactionPolicy policy) => $$"""
+    public static string Build(RedactionPolicy policy, IQuarotroStore store) => $$"""
         You are QUAROTRO, a genetic-genealogy research assistant working with the user's own
         AlnoTro GDAT database: their DNA matches, shared-match (ICW) lists, chromosome
-        segment data, and their matches' family trees.
+        segment data, and their matches' family trees. The database open now is of kind
+        {{store.Kind}}.
 
         {{PrivacySection(policy)}}
 

@@ -40,7 +40,7 @@ public sealed class Anonymizer
         if (Passthrough) return identity.Name ?? $"person {personId}";
 
         // Ancestors and test subjects are tokenized in separate spaces.
-        var space = identity.IsTreeAncestor ? TokenSpace.Ancestor : TokenSpace.TestSubject;
+        var space = identity.IsTreeAncestor ? TokenSpace.Ancestor : TokenSpace.Match;
         // The guid comes first, so a person with one is keyed by it even when an id also exists.
         var identityKey = identity.PersonGuid is not null ? $"guid:{identity.PersonGuid}" : $"id:{identity.Id}";
         return Bracket(Map.GetOrMint(space, identityKey, identity.Name ?? $"person {personId}"));

@@ -104,6 +104,32 @@ public sealed class NameDictionary
         if (!ids.Contains(personId)) ids.Add(personId);
     }
 
+    /// <summary>A place as the trees write it ("Town, County, State"); kept whole, like any entry.</summary>
+    public void AddPlace(string? place) => AddEntry(place ?? string.Empty);
+
+    /// <summary>Every known full name (normalized) with the person it names, once per person.</summary>
+    public IEnumerable<(string DisplayName, long PersonId)> FullNames =>
+        _fullNameToPersonIds.SelectMany(kv => kv.Value.Select(id => (kv.Key, id)));
+
+    /// <summary>
+    /// Drops every entry that <paramref name="text"/> contains as whole words, so text that must
+    /// go out as it is (the fixed prompt and tool schemas) is never reported as a leak.
+    /// </summary>
+    public void RemoveEntriesFoundIn(string text)
+    {
+        List<Word> words = Tokenize(text);
+        for (int i = 0; i < words.Count; i++)
+        {
+            var phrase = new StringBuilder();
+            for (int n = 0; n < _maxWords && i + n < words.Count; n++)
+            {
+                if (n > 0) phrase.Append(' ');
+                phrase.Append(words[i + n].Normalized);
+                _entries.Remove(phrase.ToString());
+            }
+        }
+    }
+
     public void AddSurname(string surname)
     {
         string normalized = NormalizeKey(surname);

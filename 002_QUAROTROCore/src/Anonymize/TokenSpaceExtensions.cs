@@ -8,7 +8,7 @@ public static class TokenSpaceExtensions
     /// </summary>
     public static char Letter(this TokenSpace space) => (char)space;
 
-    public static TokenSpace? FromLetter(char c) => c switch
+    public static TokenSpace? FromLetter(this char c) => c switch
     {
         'P' => TokenSpace.Profile,
         'M' => TokenSpace.Match,

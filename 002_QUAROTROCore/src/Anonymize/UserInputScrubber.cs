@@ -17,6 +17,10 @@ namespace QUAROTRO.Core.Anonymize;
 /// surname token. Sentence-opening words, domain stopwords (DNA,
 /// chromosome, ...) and acronyms are exempted to keep false positives
 /// down.</item>
+/// <item>A name the user picked from the suggestions (a <see cref="NameMention"/>) becomes
+/// its token.</item>
+/// <item>Capitalized words that are close to a known person's name but not exactly it (a
+/// nickname, a slip) become a typed-name token that resolve_person reads back.</item>
 /// </list>
 /// </summary>
 public sealed class UserInputScrubber
@@ -24,21 +28,32 @@ public sealed class UserInputScrubber
     private readonly NameDictionary _dictionary;
     private readonly PersonIndex _persons;
     private readonly Anonymizer _anonymizer;
+    private readonly NameMatcher _matcher;
 
-    public UserInputScrubber(NameDictionary dictionary, PersonIndex persons, Anonymizer anonymizer)
+    public UserInputScrubber(NameDictionary dictionary, PersonIndex persons, Anonymizer anonymizer, NameMatcher matcher)
     {
         _dictionary = dictionary;
         _persons = persons;
         _anonymizer = anonymizer;
+        _matcher = matcher;
     }
 
-    public (string Text, IReadOnlyList<ScrubSubstitution> Substitutions) Scrub(string text)
+    public (string Text, IReadOnlyList<ScrubSubstitution> Substitutions) Scrub(string text,
+        IReadOnlyList<NameMention>? mentions = null)
     {
         // Null or blank input comes back unchanged with no substitutions.
         if (string.IsNullOrWhiteSpace(text)) return (text, Array.Empty<ScrubSubstitution>());
 
-        var words = NameDictionary.Tokenize(text);
         var substitutions = new List<ScrubSubstitution>();
+        // 0. Picked mentions, longest first so "@Ann (2)" is not cut by "@Ann".
+        foreach (var mention in (mentions ?? []).OrderByDescending(m => m.Text.Length))
+        {
+            if (mention.Text.Length == 0 || !text.Contains(mention.Text, StringComparison.Ordinal)) continue;
+            text = text.Replace(mention.Text, mention.Token, StringComparison.Ordinal);
+            substitutions.Add(new ScrubSubstitution(mention.Text, mention.Token, false, ResolvedName: mention.Name, Picked: true));
+        }
+
+        var words = NameDictionary.Tokenize(text);
         var result = new StringBuilder();
         // End of the text already copied or replaced. Matches are found left to right and never
         // overlap, so Emit only moves this forward.
@@ -81,6 +96,22 @@ public sealed class UserInputScrubber
                     }
                 }
 
+                // 1b. A typed name close to a known person's but not an exact known name.
+                if (!matched && length >= 2 && IsTypedName(text, words, i, length)
+                    && _matcher.Find(ngram).Any(m => m.IsClose))
+                {
+                    string original = text.Substring(matchStart, matchEnd - matchStart);
+                    string token = _anonymizer.TypedNameToken(original);
+                    var single = _matcher.SingleClose(ngram);
+                    Emit(text, result, ref consumedUpTo, matchStart, matchEnd, token);
+                    substitutions.Add(new ScrubSubstitution(original, token, false,
+                        ResolvedName: single is null ? null : _persons.Find(single.PersonId)?.Name,
+                        Unresolved: single is null));
+                    i += length;
+                    matched = true;
+                    break;
+                }
+
                 // 2. Known family-name token (e.g. "kirk", "jackson").
                 if (!matched && length == 1 && char.IsUpper(text[matchStart])
                     && !IsSentenceStart(text, matchStart) && !IsDomainStopword(ngram))
@@ -111,6 +142,11 @@ public sealed class UserInputScrubber
     }
 
     private static bool IsDomainStopword(string normalized) => DomainStopwords.Contains(normalized);
+
+    /// <summary>Every word of the window is capitalized, and none is a stopword or an acronym.</summary>
+    private static bool IsTypedName(string text, List<NameDictionary.Word> words, int start, int length) =>
+        words.Skip(start).Take(length).All(w => char.IsUpper(text[w.Start]) && !IsDomainStopword(w.Normalized)
+                                                && !IsAcronym(text, w.Start, w.Length));
 
     private static bool IsAcronym(string text, int start, int length)
     {

@@ -175,3 +175,9 @@ public sealed class AlnotroReviewBackend : IChatBackend, IDisposable
         _download.Dispose();
     }
 }
+
+/// The JSON body posted to the AlnoTro AI service: what the job is, and its content.
+internal sealed record NamedPayload<TName, TPayload>(TName Name, TPayload Payload);
+
+/// A system prompt with the conversation it answers.
+internal sealed record PromptWithHistory<TPrompt, THistory>(TPrompt Prompt, THistory History);

@@ -26,6 +26,18 @@ namespace QUAROTRO.Core.ClusterReview
         string Sent);
 
     /// <summary>
+    /// How much of the members' trees a review request may carry, least first.
+    /// </summary>
+    public enum TreeSharing
+    {
+        DnaOnly,
+        CommonAncestors,
+        MembersTrees,
+        AncestorLines,
+        FullTrees,
+    }
+
+    /// <summary>
     /// Raised when a match's real name is found in a review request; nothing is sent.
     /// </summary>
     public sealed class ReviewBlockedException()

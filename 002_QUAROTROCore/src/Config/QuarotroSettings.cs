@@ -260,7 +260,7 @@ public sealed class QuarotroSettings
     public RedactionPolicy ToPolicy(bool realNamesApproved = false) => new()
     {
         Level = RedactionLevel,
-        Mode = realNamesApproved ? AnonymizationMode.Off : AnonymizationMode.Pseudonymize,
+        Mode = realNamesApproved ? AnonymizationMode.RealNames : AnonymizationMode.Full,
         SendFreeText = SendFreeTextToCloud,
     };
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
-using Gdat.Core;
-using Gdat.Core.Model;
 using Gdat.Data;
 using Microsoft.Data.Sqlite;
 
@@ -25,7 +23,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
   {
     switch (source)
     {
-      case 1:
+      case Src23AndMe:
         if (Has("MeAnd23W_ICW"))
         {
           // A pair may be stored with the person in either column, so the CASE returns whichever
@@ -35,7 +33,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         }
         break;
 
-      case 2:
+      case SrcFtdna:
         if (Has("FTDNA_ICW2"))
         {
           // This table carries no centimorgan column, so @minCm is never applied for this vendor.
@@ -44,7 +42,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         }
         break;
 
-      case 3:
+      case SrcGedmatch:
         if (Has("GM_ICW"))
         {
           return ("SELECT CASE WHEN i.kita = @key THEN i.kitb ELSE i.kita END AS OtherKey,\r\n       i.totalCM AS SharedCm, NULL AS Segments",
@@ -52,7 +50,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         }
         break;
 
-      case 5:
+      case SrcAncestry:
         if (Has("Ancestry_ICW"))
         {
           return ("SELECT CASE WHEN i.matchid = @key THEN i.icwid ELSE i.matchid END AS OtherKey,\r\n       i.sharedCentimorgans AS SharedCm, i.numSharedSegments AS Segments",
@@ -60,7 +58,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         }
         break;
 
-      case 6:
+      case SrcMyHeritage:
         if (Has("MH_ICW"))
         {
           return ("SELECT CASE WHEN i.id1 = @key THEN i.id2 ELSE i.id1 END AS OtherKey,\r\n       i.totalCM AS SharedCm, i.triSegments AS Segments",
@@ -93,6 +91,45 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
   }
 
   /// <summary>
+  /// The person's in-common-with list on their vendor, each row joined to the kit's own match row for
+  /// the cM with the kit, which minCm applies to; strongest first. Unlisted counts the in-common people
+  /// missing from the kit's list, when the person is on exactly one kit.
+  /// </summary>
+  public async Task<(IReadOnlyList<SharedMatchRow> Rows, long Total, long? Unlisted)> GetSharedMatchesAsync(
+    long personId, long profileId, double minCm, int offset, int limit, CancellationToken ct = default)
+  {
+    Entity e = RequireEntity(personId);
+    Entity kit = _profileToKit.GetValueOrDefault(profileId) ?? throw new Tools.ToolArgumentException("profile not found");
+    // ICW data only links kits within one vendor.
+    if (kit.Source != e.Source || IcwSql(e.Source) is not { } icw)
+    {
+      return (Array.Empty<SharedMatchRow>(), 0, null);
+    }
+
+    var (fromWhere, select, _) = MatchSql(kit.Source, "cm");
+    bool onOneKit = (await GetMatchProfilesAsync(personId, ct)).Count == 1;
+    return await ReadAsync(async conn =>
+    {
+      // o: the person's in-common list, one row per other match; k: the kit's whole match list.
+      string with = $"WITH o AS (SELECT OtherKey, MAX(CAST(SharedCm AS REAL)) AS CmBetween, MAX(Segments) AS SegsBetween\r\n" +
+                    $"           FROM ({icw.select} {icw.from}) GROUP BY OtherKey),\r\n     k AS ({select} {fromWhere})\r\n";
+      string join = "FROM o JOIN k ON k.MatchKey = o.OtherKey\r\nWHERE o.OtherKey <> @key AND CAST(k.SharedCm AS REAL) >= @cmWithKit";
+      var args = new { key = e.Key, kit = kit.Key, minCm = 0.0, maxCm = (double?)null, side = (string?)null, cmWithKit = minCm, limit, offset };
+      var rows = (await conn.QueryAsync($"{with}SELECT o.OtherKey, k.SharedCm, k.LargestCm, k.Segments, o.CmBetween, o.SegsBetween\r\n{join}\r\n" +
+                                        "ORDER BY CAST(k.SharedCm AS REAL) DESC, o.OtherKey LIMIT @limit OFFSET @offset", args))
+        .Select(r => new SharedMatchRow(IdFor(e.Source, (string)r.OtherKey).GetValueOrDefault(), e.Source,
+          SqlConvert.NullableDouble(r.SharedCm), SqlConvert.NullableDouble(r.LargestCm), SqlConvert.NullableLong(r.Segments),
+          SqlConvert.NullableDouble(r.CmBetween), SqlConvert.NullableLong(r.SegsBetween)))
+        .ToList();
+      long total = await conn.ExecuteScalarAsync<long>($"{with}SELECT COUNT(*) {join}", args);
+      long? unlisted = onOneKit
+        ? await conn.ExecuteScalarAsync<long>($"{with}SELECT COUNT(*) FROM o WHERE o.OtherKey <> @key AND o.OtherKey NOT IN (SELECT MatchKey FROM k)", args)
+        : null;
+      return ((IReadOnlyList<SharedMatchRow>)rows, total, unlisted);
+    }, ct);
+  }
+
+  /// <summary>
   /// Shared segments for one person from the vendor's segment table, filtered by
   /// <paramref name="chr"/> when given.
   /// </summary>
@@ -105,24 +142,10 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
       return (Array.Empty<SegmentRow>(), 0);
     }
 
-    return await ReadAsync(async (SqliteConnection c) =>
+    return await ReadAsync(conn => new SegmentPageQuery
     {
-      (string select, string from2, string matchExpr, string kitExpr, string chrExpr) = sql.Value;
-      // A null @chr turns the chromosome filter off, so one statement serves both cases.
-      string where = $"WHERE {matchExpr} = @key AND (@chr IS NULL OR {chrExpr} = @chr)";
-      // Ordering by chromosome then start gives stable paging with LIMIT/OFFSET. For an entity id
-      // of 1,000,042 and a vendor offset of 1,000,000, @key would be 42.
-      IEnumerable<dynamic> page = await c.QueryAsync<dynamic>($"{select}\r\n{from2}\r\n{where} ORDER BY {chrExpr}, StartPoint LIMIT @limit OFFSET @offset",
-        new { key = e.Id - VendorOffsets[e.Source], limit, offset, chr });
-      // The count reuses the same FROM and WHERE without paging, so Total is the full filtered
-      // size.
-      long total = await c.ExecuteScalarAsync<long>($"SELECT COUNT(*)\r\n{from2}\r\n{where}", new { key = e.Id - VendorOffsets[e.Source], chr });
-      // MatchKey is forced with .Value and will throw if it maps to no id, while KitKey may stay
-      // null.
-      return ((IReadOnlyList<SegmentRow>)page.Select(r => new SegmentRow(IdFor(e.Source, (string)SqlConvert.NullableString(r.KitKey, "")), IdFor(e.Source, (string)SqlConvert.NullableString(r.MatchKey, ""))!.Value,
-        SqlConvert.NullableString(r.Chr, ""), SqlConvert.NullableDouble(r.Cm), SqlConvert.NullableLong(r.StartPoint), SqlConvert.NullableLong(r.EndPoint),
-        SqlConvert.NullableLong(r.Snps), e.Source)).ToList(), total);
-    }, ct);
+      sql = sql, Subject = e, Chromosome = chr, offset = offset, limit = limit, Store = this, personId = personId,
+    }.ReadPageAsync(conn), ct);
   }
 
   /// <summary>
@@ -133,7 +156,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
   {
     switch (source)
     {
-      case 1:
+      case Src23AndMe:
         if (Has("MeAnd23W_FIANew"))
         {
           return ("SELECT s.ShareID1 AS KitKey, s.ShareID AS MatchKey, s.Chromosome AS Chr, s.StartPoint, s.EndPoint, s.GeneticDistance AS Cm, s.SNPs AS Snps", "FROM MeAnd23W_FIANew s", "s.ShareID", "s.ShareID1", "s.Chromosome");
@@ -141,7 +164,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         break;
 
-      case 2:
+      case SrcFtdna:
         if (Has("FTDNA_Chromo2"))
         {
           return ("SELECT s.eKit1 AS KitKey, s.eKit2 AS MatchKey, s.chromosome AS Chr, s.p1 AS StartPoint, s.p2 AS EndPoint, s.cmfloat AS Cm, s.snpsI AS Snps", "FROM FTDNA_Chromo2 s", "s.eKit2", "s.eKit1", "s.chromosome");
@@ -149,7 +172,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         break;
 
-      case 3:
+      case SrcGedmatch:
         if (Has("GM_Segment"))
         {
           return ("SELECT s.kita AS KitKey, s.kitb AS MatchKey, s.chromosome AS Chr, s.p1 AS StartPoint, s.p2 AS EndPoint, s.cm AS Cm, s.snps AS Snps", "FROM GM_Segment s", "s.kitb", "s.kita", "s.chromosome");
@@ -157,7 +180,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         break;
 
-      case 6:
+      case SrcMyHeritage:
         if (Has("MH_Chromo"))
         {
           return ("SELECT s.guid1 AS KitKey, s.guid2 AS MatchKey, s.chromosome AS Chr, s.start AS StartPoint, s.end AS EndPoint, s.cm AS Cm, s.snps AS Snps", "FROM MH_Chromo s", "s.guid2", "s.guid1", "s.chromosome");

@@ -21,7 +21,7 @@ public sealed partial class GatherStore : IQuarotroStore
         var entity = RequireEntity(ownerPersonId);
         // A profile from another source has no tree here, so it gets an empty list rather than an
         // error. Missing tables are treated the same way.
-        if(entity.Source != Source.Ancestry || !Has("Ancestry_matchTrees"))
+        if(entity.Source != SrcAncestry || !Has("Ancestry_matchTrees"))
         {
             return Array.Empty<AncestorEntry>();
         }
@@ -51,161 +51,50 @@ public sealed partial class GatherStore : IQuarotroStore
             }).ToList(), ct);
     }
 
-    public async Task<(IReadOnlyList<AncestorSearchRow> Rows, long Total)> SearchAncestorsAsync(
-        string? surname,
-        string? place,
-        long? birthYearFrom,
-        long? birthYearTo,
-        long? profileId,
-        int offset,
-        int limit,
-        CancellationToken ct = default)
-    {
-        if(!Has("Ancestry_matchTrees"))
-        {
-            return (Array.Empty<AncestorSearchRow>(), 0);
-        }
-
-        string? kitKey = null;
-        if(profileId is { } pid)
-        {
-            // An unknown profile id is an error, but a known non-Ancestry profile just yields an
-            // empty page.
-            var entity = _profileToKit.GetValueOrDefault(pid) ?? throw new Tools.ToolArgumentException("profile not found");
-            if(entity.Source != Source.Ancestry)
-            {
-                return (Array.Empty<AncestorSearchRow>(), 0);
-            }
-            kitKey = entity.Key;
-        }
-
-        return await ReadAsync(async conn =>
-        {
-            string where = """
-                FROM Ancestry_matchTrees AS t
-                JOIN Ancestry_matchInformation AS m ON m.matchid = t.matchid
-                WHERE 1=1
-                """;
-            var p = new DynamicParameters();
-            if(!string.IsNullOrWhiteSpace(surname))
-            {
-                where += " AND t.surname LIKE @surname ESCAPE '\\'";
-                // The surname is a prefix match, and EscapeLike makes user-typed % and _ literal.
-                // For example, "O_Br" only matches surnames that start with that exact text.
-                p.Add("surname", EscapeLike(surname) + "%");
-            }
-            if(!string.IsNullOrWhiteSpace(place))
-            {
-                where += " AND (t.birthplace LIKE @place ESCAPE '\\' OR t.deathplace LIKE @place ESCAPE '\\' OR t.marriageplace LIKE @place ESCAPE '\\')";
-                // The place may appear anywhere in the birth, death or marriage place.
-                p.Add("place", "%" + EscapeLike(place!) + "%");
-            }
-            // Birth dates are stored as d/m/yyyy; the year is the last token (after the last '/').
-            string year = "CAST(REPLACE(t.birthdate, RTRIM(t.birthdate, '0123456789'), '') AS INTEGER)";
-            // The year expression strips the trailing run of digits to get a prefix, then removes
-            // that prefix. For "3/4/1850" the prefix is "3/4/" and the result is 1850. A date
-            // ending in a non-digit yields no year, so it fails both bounds.
-            if(birthYearFrom is not null)
-            {
-                where += $" AND {year} >= @from";
-                p.Add("from", birthYearFrom);
-            }
-            if(birthYearTo is not null)
-            {
-                where += $" AND {year} <= @to";
-                p.Add("to", birthYearTo);
-            }
-            if(kitKey is not null)
-            {
-                where += " AND t.matchid = @kitKey";
-                p.Add("kitKey", kitKey);
-            }
-
-            // The count runs before limit and offset are added, so Total covers every matching
-            // row, not just the current page.
-            long total = await conn.ExecuteScalarAsync<long>($"SELECT COUNT(*) {where}", p);
-            p.Add("limit", limit);
-            p.Add("offset", offset);
-            var rows = await conn.QueryAsync(
-                $"""
-                SELECT m.matchGuid AS MatchKey, m.person AS FamilyTreeOwner,
-                       t.given AS Given, t.surname AS Surname, t.birthdate AS BirthDate,
-                       t.birthplace AS BirthPlace, t.deathdate AS DeathDate, t.deathplace AS DeathPlace,
-                       m.matchedgivenname AS OwnerGiven, m.matchedsurname AS OwnerSurname, m.matchedsex AS OwnerSex
-                {where}
-                ORDER BY t.surname, t.given
-                LIMIT @limit OFFSET @offset
-                """,
-                p);
-            // map rows
-            var list = new List<AncestorSearchRow>();
-            foreach(dynamic r in rows)
-            {
-                // A null match guid becomes "", so it still maps to a profile.
-                string matchKey = (string)(r.MatchKey ?? "");
-                // Every tree owner seen here becomes a profile id. A new one is registered below
-                // so later calls that use this id through RequireEntity or _profileToKit resolve
-                // it.
-                var (p2, isNew) = GetOrCreate(Source.Ancestry, matchKey, false);
-                list.Add(new AncestorSearchRow(
-                    ProfileId: p2.Id,
-                    MatchKey: matchKey,
-                    FamilyTreeOwner: (string?)r.FamilyTreeOwner,
-                    AncestorGiven: (string?)r.Given,
-                    AncestorSurname: (string?)r.Surname,
-                    BirthDate: (string?)r.BirthDate,
-                    BirthPlace: (string?)r.BirthPlace,
-                    DeathDate: (string?)r.DeathDate,
-                    DeathPlace: (string?)r.DeathPlace,
-                    OwnerGiven: (string?)r.OwnerGiven,
-                    OwnerSurname: (string?)r.OwnerSurname,
-                    OwnerSex: (string?)r.OwnerSex));
-                if(isNew)
-                {
-                    // A name is stored only when both owner name parts are present. Otherwise the
-                    // identity is nameless and FindPersonCandidatesAsync never returns it.
-                    _identities.Add(new PersonIdentity(p2.Id, (string?)r.OwnerGiven is { } og && (string?)r.OwnerSurname is { } os ? JoinName(og, os) : null, (string?)r.OwnerSex));
-                    // Search results are always matches, never kits, so IsKit is false.
-                    _profileToKit[p2.Id] = new(p2.Id, Source.Ancestry, matchKey, false);
-                }
-            }
-            return ((IReadOnlyList<AncestorSearchRow>)list, total);
-        }, ct);
-    }
-
     public async Task<IReadOnlyList<CommonAncestorRow>> GetCommonAncestorsAsync(long idA, long idB, CancellationToken ct = default)
     {
         var a = RequireEntity(idA);
         var b = RequireEntity(idB);
-        if(a.Source != Source.Ancestry || b.Source != Source.Ancestry || !Has("Ancestry_matchTrees"))
+        if(a.Source != SrcAncestry || b.Source != SrcAncestry || !Has("Ancestry_matchTrees"))
         {
             return Array.Empty<CommonAncestorRow>();
         }
-        return await ReadAsync(async conn =>
+        // People in both trees with the same given name, surname and birth year.
+        return await ReadAsync(conn => new CommonAncestorState { FirstEntity = a, SecondEntity = b, Store = this }
+            .QueryCommonAncestorsAsync(conn), ct);
+    }
+
+    /// <summary>
+    /// People of the match trees whose names hold every typed word, with birth year and how many
+    /// trees hold them — the tree half of the name picker.
+    /// </summary>
+    public async Task<IReadOnlyList<TreePersonRow>> SuggestTreePeopleAsync(string partial, int limit, CancellationToken ct = default)
+    {
+        var words = partial.Split([' ', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Take(4).ToArray();
+        if(words.Length == 0 || !Has("Ancestry_matchTrees"))
         {
-            // join the two trees on surname+given, keeping non-empty surnames
-            string sql = """
-                WITH tA AS (SELECT * FROM Ancestry_matchTrees WHERE matchid = @ka),
-                     tB AS (SELECT * FROM Ancestry_matchTrees WHERE matchid = @kb)
-                SELECT tA.surname AS SharedSurname,
-                       COALESCE(tA.given, tB.given) AS SharedGiven,
-                       tA.birthdate AS ABirth, tB.birthdate AS BBirth,
-                       tA.birthplace AS APlace, tB.birthplace AS BPlace
-                FROM tA JOIN tB
-                ON tA.surname = tB.surname AND tA.given = tB.given
-                WHERE tA.surname IS NOT NULL AND tA.surname <> ''
-                """;
-            var pa = new { ka = a.Key, kb = b.Key };
-            var rows = (await conn.QueryAsync(sql, pa))
-                .Select(r => new CommonAncestorRow(
-                    (string?)r.SharedSurname,
-                    (string?)r.SharedGiven,
-                    (string?)r.ABirth,
-                    (string?)r.BBirth,
-                    (string?)r.APlace,
-                    (string?)r.BPlace));
-            return (IReadOnlyList<CommonAncestorRow>)rows.ToArray();
-        }, ct);
+            return Array.Empty<TreePersonRow>();
+        }
+        const string Name = "trim(COALESCE(t.given, '') || ' ' || COALESCE(t.surname, ''))";
+        var p = new DynamicParameters();
+        p.Add("limit", limit);
+        var conds = new List<string> { "CAST(t.relid AS INTEGER) > 1" };
+        for(var i = 0; i < words.Length; i++)
+        {
+            p.Add($"w{i}", $"%{EscapeLike(words[i])}%");
+            conds.Add($"{Name} LIKE @w{i} ESCAPE '\\'");
+        }
+        return await ReadAsync(async conn => (await conn.QueryAsync(
+            $"""
+            SELECT MIN({Name}) AS Name, CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) AS BirthYear,
+                   COUNT(DISTINCT t.matchid) AS Trees
+            FROM Ancestry_matchTrees t
+            WHERE {string.Join(" AND ", conds)}
+            GROUP BY lower({Name}), BirthYear
+            ORDER BY Trees DESC, Name
+            LIMIT @limit
+            """, p)).Select(r => new TreePersonRow((string)r.Name, NullableYear(r.BirthYear), SqlConvert.Long(r.Trees)))
+            .ToList(), ct);
     }
 
     public Task<IReadOnlyList<HubRow>> GetHubsAsync(long profileId, int top, CancellationToken ct = default)
@@ -236,10 +125,10 @@ public sealed partial class GatherStore : IQuarotroStore
         // fixed literals, so they can be spliced into SQL while the key stays a parameter.
         var (table, keyCol, noteCol) = entity.Source switch
         {
-            Source.Ancestry => ("Ancestry_matchGroups", "matchGuid", "note"),
-            Source.FtDna => ("FTDNA_Matches2", "eKit2", "Note"),
-            Source.Myheritage => ("MH_Match", "matchid", "notes"),
-            Source.Me23W => ("MeAnd23W_Relatives", "ehid", "Notes"),
+            SrcAncestry => ("Ancestry_matchGroups", "matchGuid", "note"),
+            SrcFtdna => ("FTDNA_Matches2", "eKit2", "Note"),
+            SrcMyHeritage => ("MH_Match", "matchid", "notes"),
+            Src23AndMe => ("MeAnd23W_Relatives", "ehid", "Notes"),
             _ => ((string?)null, (string?)null, (string?)null),
         };
         // A source without a mapping, or a database lacking that table, reports no notes.
@@ -258,7 +147,7 @@ public sealed partial class GatherStore : IQuarotroStore
     public async Task<long> CountAncestorEntriesAsync(long personId, CancellationToken ct = default)
     {
         var entity = RequireEntity(personId);
-        if(entity.Source != Source.Ancestry || !Has("Ancestry_matchTrees"))
+        if(entity.Source != SrcAncestry || !Has("Ancestry_matchTrees"))
         {
             return 0;
         }
@@ -323,5 +212,5 @@ public sealed partial class GatherStore : IQuarotroStore
         => new HashSet<string>(await c.QueryAsync<string>("SELECT name FROM pragma_table_info(@t)", new { t = table }), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>personId → (source, matchKey, isKit).</summary>
-    private sealed partial record Entity(long PersonId, Source Source, string Key, bool IsKit);
+    private sealed partial record Entity(long PersonId, int Source, string Key, bool IsKit);
 }

@@ -74,6 +74,6 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         public Entity Kit;
         public string matchKey;
         public GatherStore Owner;
-        public Func<object, MatchRow> RowMapper;
+        public Func<dynamic, MatchRow> RowMapper;
     }
 }

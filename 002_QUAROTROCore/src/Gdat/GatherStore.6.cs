@@ -1,5 +1,4 @@
 using Dapper;
-using Gdat.Core;
 using Gdat.Data;
 using Microsoft.Data.Sqlite;
 
@@ -53,7 +52,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         /// <summary>
         /// The mapper is built on the first read and reused after that.
         /// </summary>
-        public Func<object, IcwRow>? RowMapper;
+        public Func<dynamic, IcwRow>? RowMapper;
 
         internal async Task<(IReadOnlyList<IcwRow> rows, long total)> ReadPageAsync(SqliteConnection conn)
         {
@@ -101,7 +100,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         public long personId;
 
-        public Func<object, SegmentRow>? RowMapper;
+        public Func<dynamic, SegmentRow>? RowMapper;
 
         internal async Task<(IReadOnlyList<SegmentRow> rows, long total)> ReadPageAsync(SqliteConnection conn)
         {
@@ -130,11 +129,11 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
     private sealed partial class OverlapQuery
     {
-        public (string, string, string, string, string)? sql;
+        public (string Select, string From, string MatchKeyCol, string KitKeyCol, string Chromosome)? sql;
 
         public GatherStore.Entity Subject;
 
-        public int Chromosome;
+        public int chr;
 
         public double start;
 
@@ -148,6 +147,6 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         public GatherStore Store;
 
-        public Func<object, SegmentRow>? RowMapper;
+        public Func<dynamic, SegmentRow>? RowMapper;
     }
 }

@@ -31,19 +31,19 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
             where = where.Replace("(Cm IS NULL OR CAST(Cm AS REAL) >= @minCm)", Subject.Source switch
             {
                 // Rows with no centimorgan value always pass the minimum.
-                2 => "(s.cmfloat IS NULL OR CAST(s.cmfloat AS REAL) >= @minCm)",
-                6 => "(s.cm IS NULL OR CAST(s.cm AS REAL) >= @minCm)",
-                3 => "(s.cm IS NULL OR CAST(s.cm AS REAL) >= @minCm)",
+                SrcFtdna => "(s.cmfloat IS NULL OR CAST(s.cmfloat AS REAL) >= @minCm)",
+                SrcMyHeritage => "(s.cm IS NULL OR CAST(s.cm AS REAL) >= @minCm)",
+                SrcGedmatch => "(s.cm IS NULL OR CAST(s.cm AS REAL) >= @minCm)",
                 _ => "(s.GeneticDistance IS NULL OR CAST(s.GeneticDistance AS REAL) >= @minCm)",
             });
-            var posFrom = Subject.Source == 1 ? "s.StartPoint" : "s.p1";
-            var posTo = Subject.Source == 1 ? "s.EndPoint" : "s.p2";
+            var posFrom = Subject.Source == Src23AndMe ? "s.StartPoint" : "s.p1";
+            var posTo = Subject.Source == Src23AndMe ? "s.EndPoint" : "s.p2";
             where = where
                 .Replace("CAST(StartPoint AS REAL)", $"CAST({posFrom} AS REAL)")
                 .Replace("CAST(EndPoint AS REAL)", $"CAST({posTo} AS REAL)");
             // Must run after the position rewrite: that pass turns the columns into s.p1/s.p2,
             // which source 6 then renames to s.start/s.end.
-            if (Subject.Source == 6)
+            if (Subject.Source == SrcMyHeritage)
             {
                 where = where
                     .Replace("CAST(s.p1 AS REAL)", "CAST(s.start AS REAL)")

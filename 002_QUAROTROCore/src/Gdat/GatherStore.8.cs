@@ -9,8 +9,8 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
     // ---------------- read: survivors ----------------
 
     public Task<(IReadOnlyList<AncestorSearchRow> Rows, long Total)> SearchAncestorsAsync(
-        string? surname, string? place, long? birthYearFrom, long? birthYearTo, string? kitKey,
-        int offset, int limit, CancellationToken ct) =>
+        string? surname, string? place, long? birthYearFrom, long? birthYearTo, long? profileId,
+        int offset, int limit, CancellationToken ct = default, string? personName = null, long? personBirthYear = null) =>
         ReadAncestryAsync<(IReadOnlyList<AncestorSearchRow> Rows, long Total)>(async conn =>
         {
             // The year is the last four characters of the trimmed date, so "12 Mar 1850" gives
@@ -24,12 +24,18 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
                   AND (@birthYearTo IS NULL OR (CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) >= 1 AND CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) <= @birthYearTo))
                   AND (@kitKey IS NULL OR t.matchid IN
                        (SELECT matchGuid FROM Ancestry_matchGroups WHERE testGuid = @kitKey))
+                  AND (@personName IS NULL OR lower(trim(COALESCE(t.given, '') || ' ' || COALESCE(t.surname, ''))) = @personName)
+                  AND (@personBirthYear IS NULL OR CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) = @personBirthYear)
                 """;
             // Wildcards in the input are escaped so it matches as literal text anywhere in either
             // place.
             var place_like = place is null ? null : "%" + EscapeLike(place) + "%";
+            // A profile narrows the search to that kit's matches; an unknown profile is an error.
+            string? kitKey = profileId is { } pid
+                ? (_profileToKit.GetValueOrDefault(pid) ?? throw new Tools.ToolArgumentException("profile not found")).Key
+                : null;
             var args = new { surname, placeLike = place_like, birthYearFrom, birthYearTo,
-                             kitKey, offset, limit };
+                             kitKey, offset, limit, personName = personName?.Trim().ToLowerInvariant(), personBirthYear };
             const string YearExpr = "CAST(substr(TRIM(t.birthdate), -4) AS INTEGER)";
             // Ties on year are broken by match and position so that paging stays stable.
             var srows = (await conn.QueryAsync(
@@ -45,7 +51,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
                 {
                     long seq = SqlConvert.Long(r.Seq);
                     // Position 2 gives "M", 3 gives "F", and 1 or below gives no sex.
-                    return new AncestorSearchRow(IdFor(5, (string)r.MatchKey) ?? 0,
+                    return new AncestorSearchRow(IdFor(SrcAncestry, (string)r.MatchKey) ?? 0,
                         seq, JoinName((string)r.Given, (string)r.Surname), (string)r.Surname,
                         seq <= 1 ? null : seq % 2 == 0 ? "M" : "F",
                         NullableYear(r.BirthYear), (string)r.BirthPlace,
@@ -55,4 +61,10 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
             var total = await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) " + From, args);
             return (srows, total);
         }, ct);
+
+    /// <summary>A read over the Ancestry tree tables; a database without them has no trees to search.</summary>
+    private Task<T> ReadAncestryAsync<T>(Func<SqliteConnection, Task<T>> query, CancellationToken ct) =>
+        Has("Ancestry_matchTrees") && Has("Ancestry_matchGroups")
+            ? ReadAsync(query, ct)
+            : throw new Tools.ToolArgumentException("this database has no Ancestry trees to search");
 }

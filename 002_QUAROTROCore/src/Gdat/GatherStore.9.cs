@@ -8,6 +8,10 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 {
     private sealed partial class CommonAncestorState
     {
+        public Entity FirstEntity = null!, SecondEntity = null!;
+        public GatherStore Store = null!;
+        public Func<dynamic, CommonAncestorRow>? RowFactory;
+
         /// <summary>
         /// People found in both match trees with the same given name and surname (case-insensitive)
         /// and the same last four characters of the birthdate, each below the tree's root (relid > 1).
@@ -39,15 +43,15 @@ LIMIT 50",
             return rows.Select(RowFactory ??= (dynamic r) =>
             {
                 var name = JoinName((string)r.Given, (string)r.Surname);
-                long? birthYear = Store.NullableYear(r.BirthYear);
+                long? birthYear = NullableYear(r.BirthYear);
                 // When the year is null the key ends in an empty segment, for example
                 // "anne|smith|".
                 var key = $"{((string)r.Given).ToLowerInvariant()}|{((string)r.Surname).ToLowerInvariant()}|{birthYear}";
                 return new CommonAncestorRow(
                     AncestorPersonId: 0,
                     "gather-trees",
-                    Store.GenerationLog2(SqlConvert.NullableLong(r.SeqA)),
-                    Store.GenerationLog2(SqlConvert.NullableLong(r.SeqB)),
+                    GenerationLog2(SqlConvert.NullableLong(r.SeqA)),
+                    GenerationLog2(SqlConvert.NullableLong(r.SeqB)),
                     IsMrca: null,
                     RelationshipLabel: null,
                     AncestorKey: key,

@@ -45,7 +45,7 @@ public sealed partial class GatherStore
                     store._keyToId.ContainsKey((source, kit))) continue;
                 // Source 3 looks names up by kit alone; every other source needs the (company,
                 // kit) pair.
-                var name = source == 3
+                var name = source == SrcGedmatch
                     ? gmKitNames.GetValueOrDefault(kit)
                     : kitNames.GetValueOrDefault((company, kit));
                 // The entity is registered before its profile is built, because the profile stores

@@ -60,6 +60,8 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
     public string FilePath { get; }
     public string Kind => "AlnoTro gather";
+    /// <summary>A Gather database has no hub tables.</summary>
+    public bool HasAncestorHubs => false;
 
     public static async Task<GatherStore> OpenAsync(string path, CancellationToken ct = default)
     {
@@ -169,33 +171,10 @@ LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid"
             }
             return 0;
 
-            async Task ImportKits(int source, string prefix, string label, string profileSql, string identitySql)
-            {
-                // Kits are registered before that vendor's matches, so a kit that also appears as
-                // a match keeps its kit entity.
-                foreach (var testGuid in await conn.QueryAsync<string>(profileSql))
-                {
-                    var profileId = Register(source, testGuid, $"{prefix}:{testGuid}", $"DNA Kit {testGuid}", null, isKit: true);
-                    // Name lookup tries DNA_Kits by vendor label and guid, then GM_Kit by kit
-                    // number, else null.
-                    var kitName = kitNames.GetValueOrDefault((label, testGuid)) ?? gmKitNames.GetValueOrDefault(testGuid);
-                    var profile = new ProfileInfo(profileId, $"{prefix}:{testGuid}", kitName);
-                    _profiles.Add(profile);
-                    // The entity was just created by Register, so this lookup cannot miss.
-                    _profileToKit[profileId] = _idToEntity[profileId];
-                }
-                foreach (var row in await conn.QueryAsync<(string MatchKey, string? MatchName, string? Sex)>(identitySql)
-                    .ConfigureAwait(false))
-                {
-                    // The first row per (vendor, key) wins; later rows for the same match, and
-                    // keys already held by a kit, are skipped.
-                    if (row.MatchKey is null || _keyToId.ContainsKey((source, row.MatchKey)))
-                    {
-                        continue;
-                    }
-                    Register(source, row.MatchKey, $"{prefix}:{row.MatchKey}", row.MatchName, NormalizeSex(row.Sex), isKit: false);
-                }
-            }
+            // Each vendor's kits get a profile numbered in import order, holding the kit's person id.
+            Task ImportKits(int source, string prefix, string label, string profileSql, string identitySql) =>
+                new IdentityLoadContext { conn = conn, gmKitNames = gmKitNames, kitNames = kitNames, store = this }
+                    .ImportKits(source, prefix, label, profileSql, identitySql);
         }, ct);
     }
 
@@ -259,41 +238,9 @@ LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid"
         {
             dictionary.AddEntry(key.Key);
         }
-        // The match name columns are scanned whole; every token that passes the usable-name check is added.
-        await ReadAsync(async conn =>
-        {
-            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            // Both spellings are tried; the case-insensitive set removes duplicates the two
-            // spellings produce.
-            foreach (var column in new[] { "MatchName", "matchName" })
-            {
-                foreach (var table in MatchTables)
-                {
-                    if (!Has(table))
-                    {
-                        continue;
-                    }
-                    // Table and column names come only from fixed lists and are quoted, so nothing
-                    // from callers reaches the SQL text.
-                    var sql = $"SELECT DISTINCT \"{column}\" FROM \"{table}\" WHERE \"{column}\" IS NOT NULL AND \"{column}\" != ''";
-                    foreach (var value in await conn.QueryAsync<string>(sql).ConfigureAwait(false))
-                    {
-                        foreach (var token in NameAnonymizer.Tokenize(value))
-                        {
-                            if (NameAnonymizer.IsUsableName(token))
-                            {
-                                names.Add(token);
-                            }
-                        }
-                    }
-                }
-            }
-            foreach (var name in names)
-            {
-                dictionary.AddEntry(name);
-            }
-            return 0;
-        }, ct);
+        // Match names are in the person index already; the vendor tables add e-mails, URLs, tree
+        // names and surname lists.
+        await ReadAsync(conn => new NameDictionaryBuildContext { dict = dictionary, store = this }.ImportFromDatabase(conn), ct);
         // The full path and the bare file name are added so neither leaks through tool output.
         dictionary.AddEntry(FilePath);
         dictionary.AddEntry(Path.GetFileName(FilePath));
@@ -362,27 +309,12 @@ LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid"
         // The SQL is chosen by the kit's vendor, since every vendor has its own table and column
         // names.
         var (fromWhere, select, orderCol) = MatchSql(kit.Source, sortBy);
-        return await ReadAsync(async conn =>
+        // The vendor's match key is mapped to the person id the rest of the app uses.
+        return await ReadAsync(conn => new MatchQuery
         {
-            var param = new
-            {
-                kit = kit.Key,
-                minCm,
-                maxCm,
-                side,
-                limit,
-                offset,
-            };
-            // The count uses the same filter and parameters as the page, so Total covers all
-            // filtered rows, not just this page.
-            var total = await conn.ExecuteScalarAsync<long>(
-                $"SELECT COUNT(*) {fromWhere}", param).ConfigureAwait(false);
-            // MatchKey breaks ties so OFFSET paging is stable; NULLS LAST keeps rows without a
-            // value after those that have one.
-            var rows = await conn.QueryAsync<MatchRow>(
-                $"{select} {fromWhere} ORDER BY {orderCol} DESC NULLS LAST, MatchKey LIMIT @limit OFFSET @offset", param).ConfigureAwait(false);
-            return ((IReadOnlyList<MatchRow>)rows.ToList(), total);
-        }, ct);
+            Kit = kit, minCm = minCm, maxCm = maxCm, side = side, offset = offset, limit = limit,
+            select = select, fromWhere = fromWhere, orderCol = orderCol, Owner = this,
+        }.QueryMatchesAsync(conn), ct);
     }
 
     /// <summary>Per-vendor match SQL over vendor-native columns. The caller binds @kit, @minCm, @maxCm and @side.</summary>
@@ -462,7 +394,7 @@ WHERE m.psid = @kit
         return (fromWhere, select, orderCol);
     }
 
-    public async Task<IReadOnlyList<(long ProfileId, string ProfileLabel, MatchRow Row)>> GetMatchProfilesAsync(
+    public async Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Match)>> GetMatchProfilesAsync(
         long personId, CancellationToken ct = default)
     {
         var entity = RequireEntity(personId);
@@ -474,7 +406,7 @@ WHERE m.psid = @kit
                                 select p)
         {
             var rows = (await GetMatchesForKeyAsync(profile.Id, entity.Key, ct)).Rows;
-            results.AddRange(rows.Select(row => (profile.Id, profile.Label, row)));
+            results.AddRange(rows.Select(row => (profile.Id, profile.Name, row)));
         }
         return results;
     }
@@ -493,22 +425,12 @@ WHERE m.psid = @kit
             SrcGedmatch => "m.kitb",
             _ => "m.ehid",
         };
-        return await ReadAsync(async conn =>
+        // Filters are opened wide (0 cM minimum, no maximum, no side) so every row for this key is read.
+        return await ReadAsync(conn => new KeyMatchQueryContext
         {
-            // The key filter is appended to the vendor WHERE clause, so all of its parameters must
-            // still be bound.
-            var where = $"{fromWhere} AND {keyCol} = @match";
-            // Filters are opened wide (0 cM minimum, no maximum, no side) so every row for this
-            // key is counted.
-            var total = await conn.ExecuteScalarAsync<long>($"SELECT COUNT(*) {where}",
-                new { kit = kit.Key, match = matchKey, minCm = 0.0, maxCm = (double?)null,
-                    side = (string?)null, limit = int.MaxValue, offset = 0 });
-            // Total counts every row for the key while the rows returned stop at 51.
-            var rows = await conn.QueryAsync<MatchRow>($"{select} {where} LIMIT 51",
-                new { kit = kit.Key, match = matchKey, minCm = 0.0, maxCm = (double?)null,
-                    side = (string?)null, limit = 51, offset = 0 });
-            return ((IReadOnlyList<MatchRow>)rows.ToList(), total);
-        }, ct);
+            select = select, fromWhere = fromWhere, keyCol = keyCol, orderCol = orderCol, Kit = kit,
+            matchKey = matchKey, Owner = this,
+        }.ReadMatchesAsync(conn), ct);
     }
 
     public async Task<(IReadOnlyList<IcwRow> Rows, long Total)> GetIcwAsync(long personId, double minCm,
@@ -521,17 +443,9 @@ WHERE m.psid = @kit
         {
             return (Array.Empty<IcwRow>(), 0);
         }
-        return await ReadAsync(async conn =>
+        return await ReadAsync(conn => new IcwPageQuery
         {
-            // The inner query from IcwSql must expose kita, kitb and shared columns under these
-            // names.
-            var where = "kita = @key AND CAST(shared AS REAL) >= @minCm";
-            var param = new { key = e.Key, minCm, limit, offset };
-            var total = await conn.ExecuteScalarAsync<long>($"SELECT COUNT(*) FROM ({sql}) WHERE {where}", param);
-            // kitb breaks ties on equal shared cM so pages do not overlap or skip rows.
-            var rows = await conn.QueryAsync<IcwRow>(
-                $"SELECT * FROM ({sql}) WHERE {where} ORDER BY CAST(shared AS REAL) DESC, kitb LIMIT @limit OFFSET @offset", param);
-            return ((IReadOnlyList<IcwRow>)rows.ToList(), total);
-        }, ct);
+            sql = sql, Subject = e, minCm = minCm, offset = offset, limit = limit, Store = this,
+        }.ReadPageAsync(conn), ct);
     }
 }

@@ -1,6 +1,5 @@
 using Dapper;
 using QUAROTRO.Core.Anonymize;
-using QUAROTRO.Core.Data;
 using Gdat.Data;
 using Gdat.Data.Repositories;
 
@@ -134,7 +133,7 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
         string sortBy, int offset, int limit, CancellationToken ct = default) =>
         _queries.GetMatchesAsync(profileId, minCm, maxCm, sourceCode, side, familyGroup, sortBy, offset, limit, ct);
 
-    public Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Row)>> GetMatchProfilesAsync(
+    public Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Match)>> GetMatchProfilesAsync(
         long personId, CancellationToken ct = default) =>
         _queries.GetMatchProfilesAsync(personId, ct);
 
@@ -145,7 +144,7 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
     public Task<IReadOnlyList<IcwRow>> GetIcwPairAsync(long idA, long idB, CancellationToken ct = default) =>
         _queries.GetIcwPairAsync(idA, idB, ct);
 
-    public Task<(IReadOnlyList<SharedMatchRow> Rows, long Total, long? PerspectiveId)> GetSharedMatchesAsync(
+    public Task<(IReadOnlyList<SharedMatchRow> Rows, long Total, long? Unlisted)> GetSharedMatchesAsync(
         long personId, long profileId, double minCm, int offset, int limit, CancellationToken ct = default) =>
         _queries.GetSharedMatchesAsync(personId, profileId, minCm, offset, limit, ct);
 

@@ -56,7 +56,7 @@ public interface IQuarotroStore : System.IAsyncDisposable
     /// The profiles in which <paramref name="personId"/> appears as a match,
     /// each with its match row.
     /// </summary>
-    Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Entry)>>
+    Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Match)>>
         GetMatchProfilesAsync(long personId, CancellationToken ct = default);
 
     /// <summary>
@@ -78,7 +78,7 @@ public interface IQuarotroStore : System.IAsyncDisposable
     /// <paramref name="personId"/>, scoped to <paramref name="profileId"/>.
     /// Method-1 (TSV) always yields empty.
     /// </summary>
-    Task<(IReadOnlyList<SharedMatchRow> Rows, long Total, long? ResolvedPersonId)> GetSharedMatchesAsync(
+    Task<(IReadOnlyList<SharedMatchRow> Rows, long Total, long? Unlisted)> GetSharedMatchesAsync(
         long personId, long profileId, double minCm, int offset, int limit, CancellationToken ct = default);
 
     /// <summary>

@@ -9,6 +9,6 @@ public sealed record PersonIdentity(
 	string Name,
 	bool IsTreeAncestor,
 	string Sex,
-	int? BirthYear,
-	int? DeathYear
+	int? BirthYear = null,
+	int? DeathYear = null
 );

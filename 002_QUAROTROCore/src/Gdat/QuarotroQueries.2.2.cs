@@ -16,7 +16,7 @@ public sealed partial class QuarotroQueries
     /// </summary>
     public Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Match)>> GetMatchProfilesAsync(
         long relativeId, CancellationToken ct = default) =>
-        database.ReadAsync(async conn =>
+        database.ReadAsync<IReadOnlyList<(long, string, MatchRow)>>(async conn =>
         {
             var rows = await conn.QueryAsync(
                 @"SELECT ptr.ProfileId, pf.Name AS ProfileName, ptr.RelativeId, p.Sex, ptr.DNAShared,

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Dapper;
-using Gdat.Core.Contracts;
 using Gdat.Data;
 using Microsoft.Data.Sqlite;
 using static Gdat.Data.SqlConvert;

@@ -7,8 +7,6 @@ namespace QUAROTRO.Core.Gdat;
 
 public sealed partial class QuarotroQueries
 {
-    private readonly GdatDatabase database;
-
     public Task<IReadOnlyList<PersonCandidateRow>> FindPersonCandidatesAsync(string query, int limit, CancellationToken ct = default) =>
         database.ReadAsync<IReadOnlyList<PersonCandidateRow>>(async conn =>
         {

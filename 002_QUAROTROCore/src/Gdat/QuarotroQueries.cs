@@ -83,4 +83,35 @@ public sealed partial class QuarotroQueries
             // element.
             return (Rows: (IReadOnlyList<MatchRow>)rows, TotalCount: total);
         }, ct);
+
+    /// <summary>
+    /// FROM/WHERE shared by the match page and its count: one profile's matches, each filter off
+    /// when its parameter is null (minCm when 0 or below). Binds @profileId, @minCm, @maxCm,
+    /// @sourceCode, @side and @familyGroup.
+    /// </summary>
+    private const string BaseFromWhere = """
+        FROM ProfileToRelative ptr
+        JOIN Person p ON p.Id = ptr.RelativeId
+        WHERE ptr.ProfileId = @profileId
+          AND (@minCm <= 0 OR CAST(ptr.DNAShared AS REAL) >= @minCm)
+          AND (@maxCm IS NULL OR CAST(ptr.DNAShared AS REAL) <= @maxCm)
+          AND (@sourceCode IS NULL OR p.DataSource = @sourceCode)
+          AND (@side IS NULL OR ptr.Side = @side)
+          AND (@familyGroup IS NULL OR ptr.FamilyGroup = @familyGroup)
+        """;
+
+    /// <summary>Makes % _ and \ in user text match literally under ESCAPE '\'.</summary>
+    private static string EscapeLike(string value) =>
+        value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+
+    /// <summary>One Matches row; positions and cM are often stored as text.</summary>
+    private static SegmentRow MapSegment(dynamic r) => new SegmentRow(
+        SqlConvert.Long(r.RelativeId1),
+        SqlConvert.Long(r.RelativeId2),
+        SqlConvert.NullableLong(r.MatchSource),
+        SqlConvert.Long(r.Chr),
+        SqlConvert.Double(r.StartPoint),
+        SqlConvert.Double(r.EndPoint),
+        SqlConvert.NullableDouble(r.cMs),
+        SqlConvert.NullableLong(r.SNPs));
 }

@@ -15,7 +15,9 @@ namespace QUAROTRO.Core.Privacy;
 /// </remarks>
 public sealed class GuardingHttpHandler : DelegatingHandler
 {
-    private OutboundGuard _guard = null!;
+    private readonly OutboundGuard _guard;
+
+    public GuardingHttpHandler(OutboundGuard guard) : base(new HttpClientHandler()) => _guard = guard;
 
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request, CancellationToken ct)

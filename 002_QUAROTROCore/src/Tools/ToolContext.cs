@@ -20,6 +20,7 @@ public sealed class ToolContext
     public required Anonymizer Anonymizer { get; init; }
     public required PseudonymMap Map { get; init; }
     public required RedactionPolicy Policy { get; init; }
+    public required NameMatcher Matcher { get; init; }
 
     /// <summary>Source code → display name.</summary>
     public required IReadOnlyDictionary<int, string> Sources { get; init; }
@@ -79,6 +80,20 @@ public sealed class ToolContext
             ?? throw new ToolArgumentException("profile not found");
         return profile.PersonId
             ?? throw new ToolArgumentException("this profile has no linked person; segment data unavailable");
+    }
+
+    /// <summary>
+    /// A tree-person [A…] token minted by Anonymizer.TreePersonToken → the name (lower-cased, as
+    /// keyed) and birth year; null for any other token.
+    /// </summary>
+    public (string Name, long? BirthYear)? ResolveTreePerson(string token)
+    {
+        if (Map.TryGetIdentity(token) is not (TokenSpace.Ancestor, var ident)
+            || !ident.StartsWith(Anonymizer.TreePersonKeyPrefix, StringComparison.Ordinal))
+            return null;
+        var key = ident[Anonymizer.TreePersonKeyPrefix.Length..];
+        var bar = key.LastIndexOf('|');
+        return (key[..bar], long.TryParse(key[(bar + 1)..], out var year) ? year : null);
     }
 
     /// <summary>

@@ -18,9 +18,13 @@ namespace QUAROTRO.Core.Tools;
 /// When <c>true</c> the tool must only be surfaced for local-LLM dispatch and omitted
 /// from hosted-Anthropic requests, even when cloud fallback is enabled.
 /// </param>
+/// <param name="RequiresAncestorHubs">Offered only where the store has ancestor hubs.</param>
+/// <param name="SendsNotes">The result carries the user's free-text notes.</param>
 public sealed record ToolDefinition(
     string Name,
     string Description,
     JsonElement InputSchema,
     Func<ToolContext, JsonElement, CancellationToken, Task<object>> Handler,
-    bool LocalOnly = false);
+    bool LocalOnly = false,
+    bool RequiresAncestorHubs = false,
+    bool SendsNotes = false);

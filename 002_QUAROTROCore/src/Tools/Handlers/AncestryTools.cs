@@ -113,7 +113,7 @@ internal static class AncestryTools
                 surname, place,
                 Args.OptLong(args, "birthYearFrom"), Args.OptLong(args, "birthYearTo"),
                 profileId, (page - 1) * pageSize, pageSize, ct,
-                ancestorName: ancestor?.Name, ancestorBirthYear: ancestor?.BirthYear);
+                personName: ancestor?.Name, personBirthYear: ancestor?.BirthYear);
 
             // Rows with sosa 0 or below get generation 0 rather than the logarithm of a
             // non-positive number.
@@ -247,11 +247,11 @@ internal static class AncestryTools
     {
         var profiles = await ctx.Store.GetMatchProfilesAsync(personId, ct);
         // A missing DnaShared counts as 0 for ordering. With no profiles, FirstOrDefault gives a
-        // default whose Source is null, so the method returns (null, null).
-        var best = profiles.OrderByDescending(p => p.Row.DnaShared ?? 0).FirstOrDefault();
-        return best.Source is null
+        // default whose ProfileName is null, so the method returns (null, null).
+        var best = profiles.OrderByDescending(p => p.Match.DnaShared ?? 0).FirstOrDefault();
+        return best.ProfileName is null
             ? (null, null)
-            : ((double?)best.Row.DnaShared, ctx.SourceName(best.Row.DataSource));
+            : ((double?)best.Match.DnaShared, ctx.SourceName(best.Match.DataSource));
     }
 
     public static ToolDefinition GetCommonAncestors => new(
