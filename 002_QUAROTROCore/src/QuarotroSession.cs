@@ -110,7 +110,8 @@ public sealed class QuarotroSession : IAsyncDisposable
             var map = PseudonymMap.Open(store.FilePath, mapsDirectory);
 
             // Stable profile keys by profile id, for the anonymizer.
-            var profileKeys = (await store.GetProfilesAsync(ct).ConfigureAwait(false))
+            var profiles = await store.GetProfilesAsync(ct).ConfigureAwait(false);
+            var profileKeys = profiles
                 .Where(p => p.StableKey != null)
                 .ToDictionary(p => p.Id, p => p.StableKey!);
             var anonymizer = new Anonymizer(map, persons, policy) { ProfileKeys = profileKeys };
@@ -119,7 +120,7 @@ public sealed class QuarotroSession : IAsyncDisposable
             var toolContext = new ToolContext
             {
                 Store = store, Persons = persons, Anonymizer = anonymizer, Map = map,
-                Matcher = matcher, Policy = policy, Sources = sources,
+                Matcher = matcher, Policy = policy, Sources = sources, Profiles = profiles,
             };
             return new QuarotroSession
             {

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using QUAROTRO.Core.Anonymize;
 using QUAROTRO.Core.Gdat;
 
@@ -11,7 +12,7 @@ namespace QUAROTRO.Core.Tools;
 /// • TokenSpace.Ancestor / TokenSpace.Match tokens resolve to GDAT ids ONLY through this
 ///   class (ResolvePersonId), against the person index.
 /// </summary>
-public sealed class ToolContext
+public sealed partial class ToolContext
 {
     public required IQuarotroStore Store { get; init; }
 
@@ -21,6 +22,12 @@ public sealed class ToolContext
     public required PseudonymMap Map { get; init; }
     public required RedactionPolicy Policy { get; init; }
     public required NameMatcher Matcher { get; init; }
+
+    /// <summary>The store's profiles, as read when the session opened.</summary>
+    public IReadOnlyList<ProfileInfo> Profiles { get; init; } = [];
+
+    /// <summary>In real-names mode the tools send names instead of tokens, so names are read back too.</summary>
+    private bool NamesAreReal => Policy.Mode == AnonymizationMode.RealNames;
 
     /// <summary>Source code → display name.</summary>
     public required IReadOnlyDictionary<int, string> Sources { get; init; }
@@ -46,7 +53,7 @@ public sealed class ToolContext
     public long ResolvePersonId(string token)
     {
         if (Map.TryGetIdentity(token) is not (TokenSpace.Ancestor or TokenSpace.Match, var ident))
-            throw new ToolArgumentException(
+            return NamesAreReal && PersonIdByName(token) is { } named ? named : throw new ToolArgumentException(
                 $"'{token}' is not a known person token. Use resolve_person to find the right [M…]/[A…] token.");
 
         PersonIdentity? person =
@@ -65,7 +72,9 @@ public sealed class ToolContext
     public long ResolveProfileId(string token)
     {
         if (Map.TryGetIdentity(token) is not (TokenSpace.Profile, var ident))
-            throw new ToolArgumentException(
+            return NamesAreReal && Profiles.FirstOrDefault(p => string.Equals(p.Name, token.Trim(), StringComparison.OrdinalIgnoreCase)) is { } named
+                ? named.Id
+                : throw new ToolArgumentException(
                 $"'{token}' is not a known profile token. Call list_profiles first.");
         if (ident.StartsWith("profile:", StringComparison.Ordinal)
             && long.TryParse(ident[8..], out var pid))
@@ -90,11 +99,27 @@ public sealed class ToolContext
     {
         if (Map.TryGetIdentity(token) is not (TokenSpace.Ancestor, var ident)
             || !ident.StartsWith(Anonymizer.TreePersonKeyPrefix, StringComparison.Ordinal))
-            return null;
+            return NamesAreReal && TreePersonText().Match(token) is { Success: true } m
+                ? (m.Groups["name"].Value.Trim().ToLowerInvariant(), m.Groups["year"].Success ? long.Parse(m.Groups["year"].Value) : null)
+                : null;
         var key = ident[Anonymizer.TreePersonKeyPrefix.Length..];
         var bar = key.LastIndexOf('|');
         return (key[..bar], long.TryParse(key[(bar + 1)..], out var year) ? year : null);
     }
+
+    /// <summary>The person a real name names; null when nobody has it, an error when several do.</summary>
+    private long? PersonIdByName(string name)
+    {
+        var ids = Persons.All.Where(p => string.Equals(p.Name, name.Trim(), StringComparison.OrdinalIgnoreCase))
+            .Select(p => p.Id).ToList();
+        if (ids.Count > 1)
+            throw new ToolArgumentException($"several people are named '{name}'; they cannot be told apart by name");
+        return ids.Count == 1 ? ids[0] : null;
+    }
+
+    /// <summary>A tree person as TreePersonToken writes one in real-names mode: "Name (b. 1850)".</summary>
+    [GeneratedRegex(@"^(?<name>.+?)(?: \(b\. (?<year>\d+)\))?$")]
+    private static partial Regex TreePersonText();
 
     /// <summary>
     /// IN: a surname token or name → the real family name (tools pass it to store queries).

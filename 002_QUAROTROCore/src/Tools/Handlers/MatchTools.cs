@@ -1,4 +1,5 @@
 using System.Text.Json;
+using QUAROTRO.Core.Anonymize;
 using QUAROTRO.Core.Gdat;
 
 namespace QUAROTRO.Core.Tools.Handlers;
@@ -100,8 +101,8 @@ internal static class MatchTools
             // An unknown group token is an error rather than a dropped filter, which would quietly
             // return the unfiltered list.
             var realGroup = group is null ? null
-                : ctx.Map.TryGetReal(group) ?? throw new ToolArgumentException(
-                    $"unknown group token '{group}'");
+                : ctx.Map.TryGetReal(group) ?? (ctx.Policy.Mode == AnonymizationMode.RealNames ? group
+                    : throw new ToolArgumentException($"unknown group token '{group}'"));
 
             // The minCm default of 20 and the "cm" sort default must stay in step with the tool
             // description the assistant reads.
