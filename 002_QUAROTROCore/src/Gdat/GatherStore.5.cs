@@ -27,7 +27,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
         internal async Task<(IReadOnlyList<MatchRow> rows, long total)> QueryMatchesAsync(SqliteConnection conn)
         {
-            var queryParams = new { kitKey = Kit.Key, minCm, maxCm, side, offset, limit };
+            var queryParams = new { kit = Kit.Key, minCm, maxCm, side, offset, limit };
             // Rows whose match key has no known id come back from IdFor as null and map to 0, so
             // they are dropped here; a page can hold fewer than limit rows even when more exist.
             var rows = (await conn.QueryAsync($"{select} {fromWhere} ORDER BY {orderCol} DESC LIMIT @limit OFFSET @offset", queryParams))

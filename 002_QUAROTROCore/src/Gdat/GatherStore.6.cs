@@ -26,7 +26,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         {
             var rows = (await conn.QueryAsync(
                 $"{select} {fromWhere} AND {keyCol} = @matchKey ORDER BY {orderCol} DESC",
-                new { key = Kit.Key, minCm = 0d, maxCm = (double?)null, side = (string?)null, matchKey }))
+                new { kit = Kit.Key, minCm = 0d, maxCm = (double?)null, side = (string?)null, matchKey }))
                 .Select(RowMapper ??= ToMatchRow)
                 .Where(r => r.RelativeId != 0)
                 .ToList();

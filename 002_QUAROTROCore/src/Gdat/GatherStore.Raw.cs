@@ -55,7 +55,7 @@ public sealed partial class GatherStore
                 // Profile numbers are 1-based and follow list order, so a kit added third gets
                 // profile 3; entries must never be removed or reordered.
                 int profile = store._profiles.Count + 1;
-                store._profiles.Add(new ProfileInfo(profile, name ?? $"{company} kit {kit}", id));
+                store._profiles.Add(new ProfileInfo(profile, name ?? $"{company} kit {kit}", id, source));
                 store._profileToKit[profile] = store._idToEntity[id];
             }
             // Matches are imported after all kits, and a key already registered for this source,
