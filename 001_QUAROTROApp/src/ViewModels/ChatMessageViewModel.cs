@@ -1,7 +1,7 @@
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using QUAROTRO.Core.Anonymize.Deanonymizer;
+using static QUAROTRO.Core.Anonymize.Deanonymizer;
 
 namespace QUAROTRO.App.ViewModels;
 

@@ -4,7 +4,11 @@ namespace QUAROTRO.Core.Ai;
 /// <param name="Key">Settings key, e.g. "anthropic".</param>
 /// <param name="KeyEnvVar">Environment variable that holds its API key; null when it needs none.</param>
 /// <param name="BaseUrl">Its published endpoint.</param>
-public sealed record AiProvider(string Key, string DisplayName, string? KeyEnvVar, string? BaseUrl);
+public sealed record AiProvider(string Key, string DisplayName, string? KeyEnvVar, string? BaseUrl)
+{
+    /// <summary>What a provider box shows.</summary>
+    public override string ToString() => DisplayName;
+}
 
 public static class AiProviders
 {
