@@ -117,17 +117,7 @@ public sealed class NameDictionary
     /// </summary>
     public void RemoveEntriesFoundIn(string text)
     {
-        List<Word> words = Tokenize(text);
-        for (int i = 0; i < words.Count; i++)
-        {
-            var phrase = new StringBuilder();
-            for (int n = 0; n < _maxWords && i + n < words.Count; n++)
-            {
-                if (n > 0) phrase.Append(' ');
-                phrase.Append(words[i + n].Normalized);
-                _entries.Remove(phrase.ToString());
-            }
-        }
+        while (FindLeak(text) is { } found) _entries.Remove(found);
     }
 
     public void AddSurname(string surname)
