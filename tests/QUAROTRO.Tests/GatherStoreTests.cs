@@ -85,6 +85,9 @@ public class GatherStoreTests
             common.EnumerateArray().Select(a => session.Map.TryGetReal(a.GetProperty("ancestor").GetString()!)).Order());
         Assert.Equal(3, common[0].GetProperty("generationA").GetInt64());
         Assert.Equal(2, common[0].GetProperty("generationB").GetInt64());
+        // Tokens from get_ancestors and get_common_ancestors find the same person in both trees.
+        foreach (var ancestor in new[] { tree.GetProperty("ancestors")[2].GetProperty("name").GetString(), common[0].GetProperty("ancestor").GetString() })
+            Assert.Equal(2, (await session.ToolAsync("search_ancestors", new { ancestor })).GetProperty("total").GetInt64());
     }
 
     [Fact]

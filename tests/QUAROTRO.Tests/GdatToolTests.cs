@@ -166,9 +166,17 @@ public class GdatToolTests
         Assert.Equal(4, await Total(new { place = session.Anonymizer.PlaceToken("Ashcombe"), birthYearFrom = 1800, birthYearTo = 1830 }));
         Assert.Equal(2, await Total(new { surname = "Fairweather", profile = Profile(session, 1) }));
         Assert.Equal(0, await Total(new { surname = "Fairweather", profile = Profile(session, 2) }));
-        var josiah = await RunAsync(session, "search_ancestors", new { ancestor = session.Anonymizer.TreePersonToken("Josiah Quince", 1820) });
-        Assert.Equal([Person(session, 3), Person(session, 7)],
-            josiah.GetProperty("matches").EnumerateArray().Select(m => m.GetProperty("match").GetString()));
+        // Josiah Quince as the picker, get_ancestors (sosa 4 in [M7]'s tree) and get_common_ancestors name him.
+        var fromTree = (await RunAsync(session, "get_ancestors", new { token = Person(session, 7) })).GetProperty("ancestors")[1];
+        var fromCommon = (await RunAsync(session, "get_common_ancestors", new { tokenA = Person(session, 7), tokenB = Person(session, 3) }))
+            .GetProperty("ancestors")[0];
+        foreach (var ancestor in new[] { session.Anonymizer.TreePersonToken("Josiah Quince", 1820),
+                     fromTree.GetProperty("name").GetString(), fromCommon.GetProperty("ancestor").GetString() })
+        {
+            var josiah = await RunAsync(session, "search_ancestors", new { ancestor });
+            Assert.Equal([Person(session, 3), Person(session, 7)],
+                josiah.GetProperty("matches").EnumerateArray().Select(m => m.GetProperty("match").GetString()));
+        }
         Assert.Contains("at least one of", (await RunAsync(session, "search_ancestors", new { profile = Profile(session, 1) }))
             .GetProperty("error").GetString());
     }

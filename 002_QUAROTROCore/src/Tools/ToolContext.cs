@@ -92,19 +92,24 @@ public sealed partial class ToolContext
     }
 
     /// <summary>
-    /// A tree-person [A…] token minted by Anonymizer.TreePersonToken → the name (lower-cased, as
-    /// keyed) and birth year; null for any other token.
+    /// An [A…] token → the name (lower-cased, as the store's search takes it) and the birth year
+    /// where one is known: a picker token (Anonymizer.TreePersonToken) from its key, a tree-row
+    /// token ("ahn:owner:sosa", "ahnname:given|surname|year") from its real value and the year its
+    /// key ends in, a Person-row ancestor from that person; null for any other token.
     /// </summary>
     public (string Name, long? BirthYear)? ResolveTreePerson(string token)
     {
-        if (Map.TryGetIdentity(token) is not (TokenSpace.Ancestor, var ident)
-            || !ident.StartsWith(Anonymizer.TreePersonKeyPrefix, StringComparison.Ordinal))
+        if (Map.TryGetIdentity(token) is not (TokenSpace.Ancestor, var ident))
             return NamesAreReal && TreePersonText().Match(token) is { Success: true } m
                 ? (m.Groups["name"].Value.Trim().ToLowerInvariant(), m.Groups["year"].Success ? long.Parse(m.Groups["year"].Value) : null)
                 : null;
-        var key = ident[Anonymizer.TreePersonKeyPrefix.Length..];
-        var bar = key.LastIndexOf('|');
-        return (key[..bar], long.TryParse(key[(bar + 1)..], out var year) ? year : null);
+        if (ident.StartsWith("guid:", StringComparison.Ordinal) || ident.StartsWith("id:", StringComparison.Ordinal))
+            return Persons.Find(ResolvePersonId(token)) is { Name: { } name } person ? (name.ToLowerInvariant(), person.BirthYear) : null;
+        var bar = ident.LastIndexOf('|');
+        return (ident.StartsWith(Anonymizer.TreePersonKeyPrefix, StringComparison.Ordinal)
+                ? ident[Anonymizer.TreePersonKeyPrefix.Length..bar]
+                : Map.TryGetReal(token)!.Trim().ToLowerInvariant(),
+            bar >= 0 && long.TryParse(ident[(bar + 1)..], out var year) ? year : null);
     }
 
     /// <summary>The person a real name names; null when nobody has it, an error when several do.</summary>
