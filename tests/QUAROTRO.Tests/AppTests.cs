@@ -143,6 +143,14 @@ public class AppTests
         vm.GdatPath = Samples.Build("gdat");
         await vm.OpenCommand.ExecuteAsync(null);
         Assert.Equal("real names", vm.ModeBadgeText);
+
+        // Switching provider re-opens the database under the new provider's policy.
+        vm.SelectedProvider = AiProviders.Get("anthropic")!;
+        await vm.OpenCommand.ExecutionTask!;
+        Assert.Equal("names as tokens", vm.ModeBadgeText);
+        vm.SelectedProvider = AiProviders.Get("ollama")!;
+        await vm.OpenCommand.ExecutionTask!;
+        Assert.Equal("real names", vm.ModeBadgeText);
     }
 
     [AvaloniaFact]
@@ -169,7 +177,7 @@ public class AppTests
         if (Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY") is null)
         {
             vm.SelectedProvider = AiProviders.Get("anthropic")!;
-            await vm.OpenCommand.ExecuteAsync(null);
+            await vm.OpenCommand.ExecutionTask!;
             Assert.Contains("No Anthropic API key", vm.StatusText);
         }
     }

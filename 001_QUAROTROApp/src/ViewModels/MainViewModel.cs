@@ -141,7 +141,8 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var name in new[] { nameof(NeedsApiKey), nameof(NeedsEndpoint), nameof(ApiKeyLabel), nameof(ApiKeyWatermark),
                      nameof(ApiKey), nameof(EndpointUrl), nameof(IsLocalEndpoint), nameof(UseRealNames) })
             OnPropertyChanged(name);
-        if (_session is not null) _ = ConnectAsync();
+        // Re-opened as Open does, so the new provider's privacy policy is decided afresh.
+        if (_session is not null) OpenCommand.Execute(null);
     }
 
     partial void OnSelectedModelChanged(string? value)
