@@ -42,7 +42,8 @@ INSERT INTO Ancestry_matchTrees VALUES
  ('A-M-01', '9', 'Hannah', 'Wren', '1824', 'Ashcombe, Devon, England', '1901', 'Ashcombe, Devon, England'),
  ('A-M-02', '1', 'Margaret', 'Ellery', '1955', 'Exeter, Devon, England', NULL, NULL),
  ('A-M-02', '4', 'Josiah', 'Quince', '4/5/1820', 'Ashcombe, Devon, England', '1889', 'Ashcombe, Devon, England'),
- ('A-M-02', '5', 'Hannah', 'Wren', '2 Feb 1824', 'Ashcombe, Devon, England', '1901', 'Ashcombe, Devon, England');
+ ('A-M-02', '5', 'Hannah', 'Wren', '2 Feb 1824', 'Ashcombe, Devon, England', '1901', 'Ashcombe, Devon, England'),
+ ('A-M-GONE', '8', 'Silas', 'Quince', '1790', 'Ashcombe, Devon, England', '1850', 'Ashcombe, Devon, England');
 
 -- FTDNA: matches, segments (p1/p2 in base pairs), shared matches (no cM).
 CREATE TABLE FTDNA_Matches2 (eKit1 TEXT, eKit2 TEXT, Name TEXT, Female TEXT, totalCM TEXT,

@@ -91,6 +91,7 @@ public sealed class QuarotroSession : IAsyncDisposable
         RedactionPolicy? policy = null, string? mapsDirectory = null, CancellationToken ct = default)
     {
         policy ??= RedactionPolicy.Default;
+        PseudonymMap? map = null;
         try
         {
             var persons = await store.LoadPersonsAsync(ct).ConfigureAwait(false);
@@ -107,7 +108,7 @@ public sealed class QuarotroSession : IAsyncDisposable
             names.RemoveEntriesFoundIn(owningText);
 
             var matcher = new NameMatcher(names.FullNames);
-            var map = PseudonymMap.Open(store.FilePath, mapsDirectory);
+            map = PseudonymMap.Open(store.FilePath, mapsDirectory);
 
             // Stable profile keys by profile id, for the anonymizer.
             var profiles = await store.GetProfilesAsync(ct).ConfigureAwait(false);
@@ -139,8 +140,9 @@ public sealed class QuarotroSession : IAsyncDisposable
         }
         catch
         {
-            // On failure the caller gets no session to dispose, so the store is released here. The
-            // bare throw keeps the original exception.
+            // On failure the caller gets no session to dispose, so the map and the store are released
+            // here. The bare throw keeps the original exception.
+            map?.Dispose();
             await store.DisposeAsync().ConfigureAwait(false);
             throw;
         }

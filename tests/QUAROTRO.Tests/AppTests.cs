@@ -29,8 +29,9 @@ public class AppTests
 {
     static AppTests()
     {
-        // Settings and pseudonym maps go to a folder of the tests, never the user's own.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("quarotro-home-").FullName);
+        // Settings and pseudonym maps go to a folder of the tests, never the user's own; like a new
+        // account's data folder, it does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Directory.CreateTempSubdirectory("quarotro-home-").FullName, "share"));
     }
 
     private static MainViewModel OllamaAt(string endpoint)
@@ -52,6 +53,7 @@ public class AppTests
     public void TheWindowOpensWithTheSavedSettings()
     {
         new QuarotroSettings { GdatPath = "/data/family.db", Backend = "ollama" }.Save();
+        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, QuarotroSettings.SettingsPath);
 
         var window = new MainWindow();
         window.Show();

@@ -62,7 +62,7 @@ public class ChatTests
     }
 
     [Fact]
-    public async Task APayloadHoldingAKnownNameIsBlockedAndTheTurnRolledBack()
+    public async Task ABlockedOrCancelledTurnIsRolledBack()
     {
         await using var session = await Samples.OpenAsync("gdat");
         var backend = new ScriptedBackend(_ => ScriptedBackend.Says("never"));
@@ -76,6 +76,21 @@ public class ChatTests
         Assert.Empty(chat.History);
         Assert.Empty(backend.Requests);
         Assert.Equal(0, sent);
+
+        // Cancelled while its tool runs: no tool request is left in the history without its result.
+        var args = JsonDocument.Parse("{}").RootElement;
+        var toolChat = new ChatSession(session, new ScriptedBackend(_ =>
+        [
+            new ChatStreamEvent.ToolCallRequested("call_0", "list_profiles", args),
+            new ChatStreamEvent.TurnCompleted("tool_use", [new ChatBlock.ToolUse("call_0", "list_profiles", args)], new TokenUsage(1, 1)),
+        ]));
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+        {
+            await foreach (var e in toolChat.SendAsync("Who is in here?", null, cts.Token))
+                if (e is SessionEvent.ToolCall) cts.Cancel();
+        });
+        Assert.Empty(toolChat.History);
     }
 
     [Fact]

@@ -77,6 +77,10 @@ public class GatherStoreTests
         var search = await session.ToolAsync("search_ancestors",
             new { place = "Ashcombe", birthYearFrom = 1800, birthYearTo = 1830, profile = Profile(session, 1) });
         Assert.Equal(4, search.GetProperty("total").GetInt64());
+        // The tree of a match no longer on any list is neither listed nor counted.
+        var everyKit = await session.ToolAsync("search_ancestors", new { place = "Ashcombe" });
+        Assert.Equal(4, everyKit.GetProperty("total").GetInt64());
+        Assert.Equal(4, everyKit.GetProperty("matches").GetArrayLength());
         var hannah = await session.ToolAsync("search_ancestors", new { ancestor = session.Anonymizer.TreePersonToken("Hannah Wren", 1824) });
         Assert.Equal([bart, margaret], hannah.GetProperty("matches").EnumerateArray().Select(m => m.GetProperty("match").GetString()));
 

@@ -61,8 +61,10 @@ public sealed class ChatSession
         }
 
         // The rollback removes everything from this mark on. That covers the user entry and any
-        // assistant or tool entries that earlier rounds of this turn added.
+        // assistant or tool entries that earlier rounds of this turn added. It runs when the turn
+        // is blocked, and in the finally below when it is cancelled or throws before completing.
         var historyMark = _history.Count;
+        var turnCompleted = false;
         _history.Add(new ChatEntry.User(scrubbed));
 
         var tools = _session.Tools.Available;
@@ -72,92 +74,102 @@ public sealed class ChatSession
 
         // After 15 rounds the loop ends even if tools are still requested. Completed then carries
         // the last reason, for example "tool_use".
-        for (var iteration = 0; iteration < MaxToolIterations; iteration++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
+            for (var iteration = 0; iteration < MaxToolIterations; iteration++)
+            {
+                ct.ThrowIfCancellationRequested();
 
-            var request = new ChatTurnRequest(_systemPrompt, _history, tools, Model);
-            // The payload is built from the same request object that is streamed below, so the
-            // scan covers exactly what this round sends: system prompt, tool schemas and full
-            // history.
-            var canonical = CanonicalPayload(request);
-            // A yield return is not allowed inside a catch clause, so the failure is kept here and
-            // yielded after the try block.
-            SessionEvent.Failed? blocked = null;
-            try
-            {
-                _session.Guard.Scan(canonical, "chat request payload");
-            }
-            catch (Privacy.PrivacyViolationException blockingException)
-            {
-                blocked = new SessionEvent.Failed(blockingException.Message);
-            }
-            if (blocked is not null)
-            {
-                // Roll back the turn so the blocked request does not stay in the history.
-                _history.RemoveRange(historyMark, _history.Count - historyMark);
-                yield return blocked;
-                yield break;
-            }
-            // This is raised only after the scan passed, so subscribers never receive a blocked
-            // payload.
-            OutboundPayloadCaptured?.Invoke(canonical);
-
-            // A fresh rewriter is made per request. Push can return an empty string while it holds
-            // text back, and Flush releases whatever is left once the stream ends.
-            var rewriter = _session.Deanonymizer.CreateStreamRewriter();
-            var requestedTools = new List<ChatStreamEvent.ToolCallRequested>();
-            IReadOnlyList<ChatBlock> finalBlocks = [];
-            await foreach (var streamEvent in _backend.StreamTurnAsync(request, ct).ConfigureAwait(false))
-            {
-                switch (streamEvent)
+                var request = new ChatTurnRequest(_systemPrompt, _history, tools, Model);
+                // The payload is built from the same request object that is streamed below, so the
+                // scan covers exactly what this round sends: system prompt, tool schemas and full
+                // history.
+                var canonical = CanonicalPayload(request);
+                // A yield return is not allowed inside a catch clause, so the failure is kept here and
+                // yielded after the try block.
+                SessionEvent.Failed? blocked = null;
+                try
                 {
-                    case ChatStreamEvent.TextDelta(var delta):
-                        var emitted = rewriter.Push(delta);
-                        if (emitted.Length > 0)
-                            yield return new SessionEvent.AssistantText(emitted);
-                        break;
-                    case ChatStreamEvent.ToolCallRequested requested:
-                        requestedTools.Add(requested);
-                        break;
-                    case ChatStreamEvent.TurnCompleted(var reason, var blocks, var usage):
-                        stopReason = reason;
-                        finalBlocks = blocks;
-                        // A completion without usage keeps the figures from an earlier round.
-                        lastUsage = usage ?? lastUsage;
-                        break;
+                    _session.Guard.Scan(canonical, "chat request payload");
                 }
+                catch (Privacy.PrivacyViolationException blockingException)
+                {
+                    blocked = new SessionEvent.Failed(blockingException.Message);
+                }
+                if (blocked is not null)
+                {
+                    // Roll back the turn so the blocked request does not stay in the history.
+                    _history.RemoveRange(historyMark, _history.Count - historyMark);
+                    yield return blocked;
+                    yield break;
+                }
+                // This is raised only after the scan passed, so subscribers never receive a blocked
+                // payload.
+                OutboundPayloadCaptured?.Invoke(canonical);
+
+                // A fresh rewriter is made per request. Push can return an empty string while it holds
+                // text back, and Flush releases whatever is left once the stream ends.
+                var rewriter = _session.Deanonymizer.CreateStreamRewriter();
+                var requestedTools = new List<ChatStreamEvent.ToolCallRequested>();
+                IReadOnlyList<ChatBlock> finalBlocks = [];
+                await foreach (var streamEvent in _backend.StreamTurnAsync(request, ct).ConfigureAwait(false))
+                {
+                    switch (streamEvent)
+                    {
+                        case ChatStreamEvent.TextDelta(var delta):
+                            var emitted = rewriter.Push(delta);
+                            if (emitted.Length > 0)
+                                yield return new SessionEvent.AssistantText(emitted);
+                            break;
+                        case ChatStreamEvent.ToolCallRequested requested:
+                            requestedTools.Add(requested);
+                            break;
+                        case ChatStreamEvent.TurnCompleted(var reason, var blocks, var usage):
+                            stopReason = reason;
+                            finalBlocks = blocks;
+                            // A completion without usage keeps the figures from an earlier round.
+                            lastUsage = usage ?? lastUsage;
+                            break;
+                    }
+                }
+
+                var tail = rewriter.Flush();
+                if (tail.Length > 0)
+                    yield return new SessionEvent.AssistantText(tail);
+
+                var assistantText = string.Concat(finalBlocks.OfType<ChatBlock.Text>().Select(t => t.Content));
+                if (assistantText.Length > 0)
+                    yield return new SessionEvent.AssistantMessageComplete(assistantText);
+
+                // This is added even when it has no text, so the tool results that follow come after
+                // the assistant's tool_use blocks.
+                _history.Add(new ChatEntry.Assistant(finalBlocks));
+
+                // Keep looping only while the model asked for tools AND there is remaining budget.
+                if (requestedTools.Count == 0 ||
+                    stopReason is not ("tool_use" or "tool_calls"))
+                    break;
+
+                var results = new List<ToolResult>();
+                foreach (var call in requestedTools)
+                {
+                    yield return new SessionEvent.ToolCall(call.Name, JsonSerializer.Serialize(call.Arguments));
+                    var resultJson = await _session.Tools.ExecuteAsync(call.Name, call.Arguments, ct).ConfigureAwait(false);
+                    results.Add(new ToolResult(call.Id, call.Name, resultJson));
+                    yield return new SessionEvent.ToolCallResult(call.Name, resultJson);
+                }
+
+                // Tool output enters the history unscrubbed, but the next round's payload scan still
+                // sees it.
+                _history.Add(new ChatEntry.ToolResults(results));
             }
-
-            var tail = rewriter.Flush();
-            if (tail.Length > 0)
-                yield return new SessionEvent.AssistantText(tail);
-
-            var assistantText = string.Concat(finalBlocks.OfType<ChatBlock.Text>().Select(t => t.Content));
-            if (assistantText.Length > 0)
-                yield return new SessionEvent.AssistantMessageComplete(assistantText);
-
-            // This is added even when it has no text, so the tool results that follow come after
-            // the assistant's tool_use blocks.
-            _history.Add(new ChatEntry.Assistant(finalBlocks));
-
-            // Keep looping only while the model asked for tools AND there is remaining budget.
-            if (requestedTools.Count == 0 ||
-                stopReason is not ("tool_use" or "tool_calls"))
-                break;
-
-            var results = new List<ToolResult>();
-            foreach (var call in requestedTools)
-            {
-                yield return new SessionEvent.ToolCall(call.Name, JsonSerializer.Serialize(call.Arguments));
-                var resultJson = await _session.Tools.ExecuteAsync(call.Name, call.Arguments, ct).ConfigureAwait(false);
-                results.Add(new ToolResult(call.Id, call.Name, resultJson));
-                yield return new SessionEvent.ToolCallResult(call.Name, resultJson);
-            }
-
-            // Tool output enters the history unscrubbed, but the next round's payload scan still
-            // sees it.
-            _history.Add(new ChatEntry.ToolResults(results));
+            turnCompleted = true;
+        }
+        finally
+        {
+            // A turn left unfinished would leave tool requests without results in the history.
+            if (!turnCompleted)
+                _history.RemoveRange(historyMark, _history.Count - historyMark);
         }
 
         yield return new SessionEvent.Completed(stopReason, lastUsage);

@@ -40,7 +40,7 @@ namespace QUAROTRO.Core.Anonymize
             if (Passthrough) return person.Name ?? $"person {personId}";
 
             // Key the token on the person's GUID when there is one, otherwise on the id.
-            var space = person.IsTreeAncestor ? TokenSpace.AncestorPerson : TokenSpace.Person;
+            var space = person.IsTreeAncestor ? TokenSpace.Ancestor : TokenSpace.Match;
             // Prefixing "guid:" and "id:" keeps a GUID and a numeric id from ever colliding as the
             // same key within a token space.
             var ident = person.PersonGuid is not null ? "guid:" + person.PersonGuid : $"id:{person.Id}";

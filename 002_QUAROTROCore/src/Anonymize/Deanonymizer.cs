@@ -68,9 +68,10 @@ public sealed partial class Deanonymizer
 
     /// <summary>
     /// Rewrites every known-pseudonym token in <paramref name="text"/>.
-    /// Unknown tokens are left unchanged.
+    /// Unknown tokens are left unchanged. Text before <paramref name="startAt"/> is left as it
+    /// is; the bare-token lookbehind still reads it.
     /// </summary>
-    public string Rewrite(string text)
+    public string Rewrite(string text, int startAt = 0)
     {
         // Null comes back as null and empty as empty, and neither regex runs on them.
         if (string.IsNullOrEmpty(text))
@@ -86,7 +87,7 @@ public sealed partial class Deanonymizer
             // through both passes unchanged.
             string? real = _map.TryGetReal(m.Groups[1].Value);
             return real is null ? m.Value : real;
-        });
+        }, -1, startAt);
 
         // Bare. Only tokens the map knows are rewritten; a
         // well-shaped-but-unknown token must be LEFT ALONE.
@@ -103,7 +104,7 @@ public sealed partial class Deanonymizer
                 }
             }
             return m.Value;
-        });
+        }, -1, startAt);
 
         return text;
     }
@@ -184,6 +185,9 @@ public sealed partial class Deanonymizer
         /// </summary>
         private readonly StringBuilder _held = new();
 
+        /// <summary>The last character emitted, the bare-token lookbehind's context for the next one.</summary>
+        private string _before = "";
+
         public StreamRewriter(Deanonymizer owner) { _owner = owner; }
 
         /// <summary>
@@ -222,8 +226,12 @@ public sealed partial class Deanonymizer
             // Rewrite() runs on the settled prefix only. A chunk can contain
             // a COMPLETE token at its start ("[P1] is…") AND a fragment at
             // its end; rewriting before the holdPoint split would be wasted,
-            // because the suffix is not yet final.
-            return _owner.Rewrite(settled);
+            // because the suffix is not yet final. The character emitted just
+            // before it goes along as context, so "abc" then "P10" stays
+            // "abcP10", as on the whole-response path.
+            string rewritten = _owner.Rewrite(_before + settled, _before.Length)[_before.Length..];
+            _before = settled[^1..];
+            return rewritten;
         }
 
         /// <summary>
@@ -241,8 +249,10 @@ public sealed partial class Deanonymizer
             // "".
             string held = _held.ToString();
             _held.Clear();
+            string before = _before;
+            _before = "";
 
-            return _owner.Rewrite(held);
+            return _owner.Rewrite(before + held, before.Length)[before.Length..];
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ public static class ClusterBriefing
             .OrderByDescending(l => l.SharedCm ?? 0).ToList();
         sb.Append(inv, $"\nSHARED MATCHES WITHIN THE {(cluster.SegmentGroup is null ? "CLUSTER" : "GROUP")} ({links.Count} pairs who are on each other's match lists; cM between them where known)\n");
         foreach (var link in links.Take(MaxLinks))
-            sb.Append(inv, $"{Label(link.KeyA)}-{Label(link.KeyB)}{(link.SharedCm is > 0 ? $" {link.SharedCm:0.#} cM" : "")}\n");
+            sb.Append(inv, $"{Label(link.KeyA)}-{Label(link.KeyB)}{(link.SharedCm is > 0 ? string.Create(inv, $" {link.SharedCm:0.#} cM") : "")}\n");
         if (links.Count > MaxLinks)
             sb.Append(inv, $"(and {links.Count - MaxLinks} weaker pairs not listed)\n");
 

@@ -200,8 +200,9 @@ namespace QUAROTRO.Core.Config
                 // to defaults.
                 var loaded = JsonSerializer.Deserialize<QuarotroSettings>(File.ReadAllText(SettingsPath), JsonOptions) ?? new QuarotroSettings();
                 // An "openai" backend pointed anywhere other than api.openai.com is really a
-                // custom OpenAI-compatible server.
-                if (loaded.Backend == "openai" && !loaded.OpenAiBaseUrl.Contains("api.openai.com", StringComparison.OrdinalIgnoreCase))
+                // custom OpenAI-compatible server; the custom default, left as it is, says nothing of that.
+                if (loaded.Backend == "openai" && !loaded.OpenAiBaseUrl.Contains("api.openai.com", StringComparison.OrdinalIgnoreCase)
+                    && loaded.OpenAiBaseUrl != new QuarotroSettings().OpenAiBaseUrl)
                     loaded.Backend = "custom";
                 return loaded;
             }
@@ -228,7 +229,7 @@ namespace QUAROTRO.Core.Config
         public RedactionPolicy ToPolicy(bool realNamesApproved = false) => new()
         {
             Level = RedactionLevel,
-            Mode = realNamesApproved ? AnonymizationMode.RealNames : AnonymizationMode.Pseudonymous,
+            Mode = realNamesApproved ? AnonymizationMode.RealNames : AnonymizationMode.Full,
             SendFreeText = SendFreeTextToCloud
         };
     }

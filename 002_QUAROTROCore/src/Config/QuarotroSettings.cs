@@ -174,13 +174,13 @@ public sealed class QuarotroSettings
         get
         {
             // macOS is checked first. Every other system, Linux included, uses the
-            // LocalApplicationData folder.
+            // LocalApplicationData folder, named even before it exists (Save creates it).
             if (OperatingSystem.IsMacOS())
             {
                 string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 return Path.Combine(home, "Library", "Application Support", "QUAROTRO");
             }
-            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
             return Path.Combine(local, "QUAROTRO");
         }
     }
@@ -274,9 +274,11 @@ public sealed class QuarotroSettings
     public string OllamaBaseUrl { get; set; } = "http://localhost:11434";
 
     /// <summary>Saved API keys by provider key.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> ProviderApiKeys { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Saved base URL overrides by provider key.</summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> ProviderBaseUrls { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Endpoints for which sending real names has been approved.</summary>

@@ -62,8 +62,8 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
             };
 
             // ORDER BY 4 sorts by the fourth selected column, whatever sql.Value.Select puts
-            // there.
-            var rows = await conn.QueryAsync($"{sql.Value.Select} {where} ORDER BY 4 LIMIT @limit OFFSET @offset", p);
+            // there; the match key (column 2) keeps segments with the same start in a fixed order.
+            var rows = await conn.QueryAsync($"{sql.Value.Select} {where} ORDER BY 4, 2 LIMIT @limit OFFSET @offset", p);
             var list = rows.Select(RowMapper ??= MapRow).ToList();
             // Shares the WHERE clause and parameters with the page query, so the total ignores
             // LIMIT and OFFSET.

@@ -15,10 +15,12 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         {
             // The year is the last four characters of the trimmed date, so "12 Mar 1850" gives
             // 1850; a text that does not parse casts to 0, and the upper bound's ">= 1" keeps
-            // those rows out of a "to" filter.
+            // those rows out of a "to" filter. Only trees of registered kits and matches count, so
+            // the page and the total cover the same rows.
             const string From = """
                 FROM Ancestry_matchTrees t
-                WHERE (@surname IS NULL OR t.surname = @surname COLLATE NOCASE)
+                WHERE t.matchid IN (SELECT matchGuid FROM Ancestry_matchGroups UNION SELECT testGuid FROM Ancestry_matchGroups)
+                  AND (@surname IS NULL OR t.surname = @surname COLLATE NOCASE)
                   AND (@placeLike IS NULL OR t.birthplace LIKE @placeLike ESCAPE '\' OR t.deathplace LIKE @placeLike ESCAPE '\')
                   AND (@birthYearFrom IS NULL OR CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) >= @birthYearFrom)
                   AND (@birthYearTo IS NULL OR (CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) >= 1 AND CAST(substr(TRIM(t.birthdate), -4) AS INTEGER) <= @birthYearTo))

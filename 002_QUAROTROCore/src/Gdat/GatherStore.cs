@@ -347,7 +347,8 @@ WHERE mg.testGuid = @kit
                 $@"FROM FTDNA_Matches2 m
 WHERE m.eKit1 = @kit
   AND CAST({(_ftdnaHasCmFloat ? "COALESCE(m.totalCMf, m.totalCM)" : "m.totalCM")} AS REAL) >= @minCm
-  AND (@maxCm IS NULL OR CAST({(_ftdnaHasCmFloat ? "COALESCE(m.totalCMf, m.totalCM)" : "m.totalCM")} AS REAL) <= @maxCm)",
+  AND (@maxCm IS NULL OR CAST({(_ftdnaHasCmFloat ? "COALESCE(m.totalCMf, m.totalCM)" : "m.totalCM")} AS REAL) <= @maxCm)
+  AND (@side IS NULL OR @side = '?')",
                 _ftdnaHasCmFloat ? "COALESCE(m.totalCMf, m.totalCM)" : "m.totalCM",
                 _ftdnaHasCmFloat ? "COALESCE(m.longestCentimorgansf, m.longestCentimorgans)" : "m.longestCentimorgans",
                 "Segments"),
@@ -357,7 +358,8 @@ WHERE m.eKit1 = @kit
                 @"FROM MH_Match m
 WHERE m.testid = @kit
   AND CAST(m.totalCM AS REAL) >= @minCm
-  AND (@maxCm IS NULL OR CAST(m.totalCM AS REAL) <= @maxCm)",
+  AND (@maxCm IS NULL OR CAST(m.totalCM AS REAL) <= @maxCm)
+  AND (@side IS NULL OR @side = '?')",
                 "m.totalCM", "m.largestCM", "m.num_segments"),
             SrcGedmatch => (
                 @"SELECT m.kitb AS MatchKey, NULL AS Sex, m.shared AS SharedCm, m.largest AS LargestCm,
@@ -366,7 +368,8 @@ WHERE m.testid = @kit
                 @"FROM GM_Match m
 WHERE m.kita = @kit
   AND CAST(m.shared AS REAL) >= @minCm
-  AND (@maxCm IS NULL OR CAST(m.shared AS REAL) <= @maxCm)",
+  AND (@maxCm IS NULL OR CAST(m.shared AS REAL) <= @maxCm)
+  AND (@side IS NULL OR @side = '?')",
                 "m.shared", "m.largest", "Segments"),
             Src23AndMe => (
                 $@"SELECT m.ehid AS MatchKey, m.Sex AS Sex,
@@ -376,7 +379,8 @@ WHERE m.kita = @kit
                 @"FROM MeAnd23W_Relatives m
 WHERE m.psid = @kit
   AND CAST(m.DNAShared AS REAL) * 7440 >= @minCm
-  AND (@maxCm IS NULL OR CAST(m.DNAShared AS REAL) * 7440 <= @maxCm)",
+  AND (@maxCm IS NULL OR CAST(m.DNAShared AS REAL) * 7440 <= @maxCm)
+  AND (@side IS NULL OR @side = '?')",
                 "CAST(m.DNAShared AS REAL)",
                 _m23HasMaxSeg ? "m.MaxSegmentLength" : "1",
                 "CAST(m.SegmentsShared AS INTEGER)"),

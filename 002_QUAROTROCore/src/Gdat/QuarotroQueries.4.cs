@@ -37,7 +37,7 @@ public sealed partial class QuarotroQueries
                     "  AND CAST(m.StartPoint AS REAL) <= @end\n" +
                     "  AND CAST(m.EndPoint AS REAL) >= @start\n" +
                     "  AND (m.cMs IS NULL OR CAST(m.cMs AS REAL) >= @minCm)\n" +
-                    "ORDER BY CAST(m.StartPoint AS REAL)\n" +
+                    "ORDER BY CAST(m.StartPoint AS REAL), m.RelativeId1, m.RelativeId2, m.MatchSource\n" +
                     "LIMIT @limit OFFSET @offset", args)).Select(MapSegment).ToList();
 
                 // Total repeats the page query's WHERE clause without LIMIT/OFFSET. Change both
