@@ -185,7 +185,7 @@ public sealed partial class Deanonymizer
         /// </summary>
         private readonly StringBuilder _held = new();
 
-        /// <summary>The last character emitted, the bare-token lookbehind's context for the next one.</summary>
+        /// <summary>The last character emitted; the next chunk's bare-token lookbehind reads it.</summary>
         private string _before = "";
 
         public StreamRewriter(Deanonymizer owner) { _owner = owner; }
