@@ -285,7 +285,7 @@ LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid"
             return new DbSummary(
                 _profiles.Count,
                 _identities.Count(p => !_idToEntity[p.Id].IsKit),
-                0, // groups: gather databases have no family groups
+                0, // tree ancestors: a Gather database has no Person rows of tree ancestors
                 matches, segments, icw, trees);
         }, ct);
     }

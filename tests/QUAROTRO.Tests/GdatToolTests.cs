@@ -37,7 +37,7 @@ public class GdatToolTests
         var counts = result.GetProperty("counts");
         Assert.Equal(2, counts.GetProperty("profiles").GetInt64());
         Assert.Equal(12, counts.GetProperty("persons").GetInt64());
-        Assert.Equal(3, counts.GetProperty("voltemRows").GetInt64());
+        Assert.Equal(3, counts.GetProperty("treeAncestors").GetInt64());
         Assert.Equal(13, counts.GetProperty("matchListRows").GetInt64());
         Assert.Equal(7, counts.GetProperty("segments").GetInt64());
         Assert.Equal(6, counts.GetProperty("icwPairs").GetInt64());

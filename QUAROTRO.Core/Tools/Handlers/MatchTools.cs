@@ -35,7 +35,7 @@ internal static class MatchTools
                 {
                     profiles = summary.ProfileCount,
                     persons = summary.TesterCount,
-                    voltemRows = summary.TreeAncestorCount,
+                    treeAncestors = summary.TreeAncestorCount,
                     matchListRows = summary.MatchListRowCount,
                     segments = summary.SegmentMatchCount,
                     icwPairs = summary.IcwCount,
