@@ -149,7 +149,7 @@ public sealed class Anonymizer
         if (string.IsNullOrWhiteSpace(text)) return null;
         // Returned untrimmed, unlike the tokenized kinds.
         if (Passthrough || Policy.SendFreeText) return text;
-        return "[withheld: free-text excluded by privacy settings]";
+        return RedactionPolicy.WithheldText;
     }
 
     private static string Bracket(string token) => $"[{token}]";

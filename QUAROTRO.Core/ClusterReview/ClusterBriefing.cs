@@ -216,10 +216,9 @@ public static class ClusterBriefing
         /// Full-tree sharing lists everyone; otherwise only the generations up to
         /// AncestorLineGenerations above the member.
         var deepest = sharing == TreeSharing.FullTrees ? int.MaxValue : AncestorLineGenerations;
-        // The "5 generations" in the heading must match AncestorLineGenerations.
         sb.Append(sharing == TreeSharing.FullTrees
             ? "\nMEMBERS' TREES (everyone in each member's tree; generation 1 = the member's parents, 2 = grandparents; #2 father, #3 mother, even numbers on the father's side of that person)\n"
-            : "\nMEMBERS' TREES (each member's ancestors up to 5 generations; generation 1 = the member's parents, 2 = grandparents; #2 father, #3 mother, even numbers on the father's side of that person)\n");
+            : $"\nMEMBERS' TREES (each member's ancestors up to {AncestorLineGenerations} generations; generation 1 = the member's parents, 2 = grandparents; #2 father, #3 mother, even numbers on the father's side of that person)\n");
         var truncated = 0;
         // Negative generations pass this filter at any depth. Blocks follow the shown members'
         // order, strongest first.

@@ -210,7 +210,7 @@ public sealed class QuarotroSettings
             // Files written before version 2 could hold a custom endpoint under "openai". Any such
             // file whose OpenAiBaseUrl does not name api.openai.com is relabelled "custom"; a
             // missing OpenAiBaseUrl keeps the localhost default, so it is relabelled too.
-            if (settings.SettingsVersion < 2
+            if (settings.SettingsVersion < CurrentVersion
                 && settings.Backend == "openai"
                 && !settings.OpenAiBaseUrl.Contains("api.openai.com", StringComparison.OrdinalIgnoreCase))
             {
@@ -240,7 +240,7 @@ public sealed class QuarotroSettings
     {
         // Stamping the version on every save means the relabelling above runs at most once per
         // file.
-        SettingsVersion = 2;
+        SettingsVersion = CurrentVersion;
         File.WriteAllText(path, JsonSerializer.Serialize(this, JsonOptions));
         // API keys live in this file: keep them user-only, best effort — no-op on
         // Windows, where the file already inherits the per-user profile ACLs.

@@ -43,7 +43,7 @@ public sealed partial class GatherStore
                 // an import adds no duplicate profiles.
                 if (string.IsNullOrWhiteSpace(kit) ||
                     store._keyToId.ContainsKey((source, kit))) continue;
-                // Source 3 looks names up by kit alone; every other source needs the (company,
+                // GEDmatch looks names up by kit alone; every other source needs the (company,
                 // kit) pair.
                 var name = source == SrcGedmatch
                     ? gmKitNames.GetValueOrDefault(kit)

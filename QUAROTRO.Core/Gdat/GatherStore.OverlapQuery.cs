@@ -42,7 +42,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
                 .Replace("CAST(StartPoint AS REAL)", $"CAST({posFrom} AS REAL)")
                 .Replace("CAST(EndPoint AS REAL)", $"CAST({posTo} AS REAL)");
             // Must run after the position rewrite: that pass turns the columns into s.p1/s.p2,
-            // which source 6 then renames to s.start/s.end.
+            // which MyHeritage then renames to s.start/s.end.
             if (Subject.Source == SrcMyHeritage)
             {
                 where = where
