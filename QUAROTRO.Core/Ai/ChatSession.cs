@@ -179,24 +179,24 @@ public sealed class ChatSession
     {
         model = request.Model,
         system = request.SystemPrompt,
-        tools = request.Tools.Select(t => new { t.Name, t.Description, InputSchema = (object)t.InputSchema }),
+        tools = request.Tools.Select(t => new { t.Name, t.Description, t.InputSchema }),
         history = request.History.Select(entry => entry switch
         {
             ChatEntry.User user => (object)new { role = "user", content = user.Content },
             ChatEntry.Assistant assistant => new
             {
                 role = "assistant",
-                content = (object)assistant.Blocks.Select(b => b switch
+                content = assistant.Blocks.Select(b => b switch
                 {
                     ChatBlock.Text text => (object)new { type = "text", text = text.Content },
-                    ChatBlock.ToolUse use => new { type = "tool_use", name = use.Name, input = (object)use.Arguments },
+                    ChatBlock.ToolUse use => new { type = "tool_use", name = use.Name, input = use.Arguments },
                     _ => new { type = "unknown" },
                 }),
             },
             ChatEntry.ToolResults results => new
             {
                 role = "tool",
-                content = (object)results.Results.Select(r => new { r.ToolName, content = r.ResultJson }),
+                content = results.Results.Select(r => new { r.ToolName, content = r.ResultJson }),
             },
             _ => new { role = "unknown", content = "" },
         }),

@@ -52,10 +52,8 @@ public sealed class NameMatcher
         }
         // Sorted once, after the table is read. A Dictionary has no order, so
         // it cannot be searched from a point; this list can be.
-        var all = new List<string>();
         // Must stay ordinal: BinarySearch and the StartsWith scans rely on this exact order.
-        all.AddRange(_byWord.Keys.OrderBy(k => k, StringComparer.Ordinal));
-        _sortedWords = all.ToArray();
+        _sortedWords = _byWord.Keys.OrderBy(k => k, StringComparer.Ordinal).ToArray();
     }
 
     private readonly string[] _sortedWords;
@@ -400,7 +398,7 @@ public sealed class NameMatcher
             if (cat == UnicodeCategory.NonSpacingMark || c is '\'' or '\u2019') continue;
 
             // Invariant lowering, so the current culture cannot change how a letter lowers.
-            sb.Append((char.IsLetterOrDigit(c)) ? char.ToLowerInvariant(c) : ' ');
+            sb.Append(char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : ' ');
         }
         // Titles are removed after lowering and splitting, so "Dr." is caught as "dr".
         return sb.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)

@@ -20,9 +20,8 @@ public sealed partial class QuarotroQueries
                 LIMIT @top
                 """;
             var rows = await conn.QueryAsync(sql, new { profileId, top });
-            // Casting each dynamic row to HubRow makes ToList typed; nullable columns go through
-            // SqlConvert rather than a direct cast.
-            return rows.Select(r => (HubRow)new HubRow(
+            // Nullable columns go through SqlConvert rather than a direct cast.
+            return rows.Select(r => new HubRow(
                 (long)r.HubId, (long)r.AncestorPersonId, (string?)r.Provider,
                 SqlConvert.NullableLong(r.MemberCount),
                 SqlConvert.NullableLong(r.MinGeneration),
@@ -42,7 +41,7 @@ public sealed partial class QuarotroQueries
                 LIMIT @limit
                 """;
             var rows = await conn.QueryAsync(sql, new { hubId, limit });
-            return rows.Select(r => (HubMemberRow)new HubMemberRow(
+            return rows.Select(r => new HubMemberRow(
                 (long)r.PersonId,
                 SqlConvert.NullableLong(r.ViaAncestorPersonId),
                 SqlConvert.NullableLong(r.Generation),

@@ -251,7 +251,7 @@ internal static class AncestryTools
         var best = profiles.OrderByDescending(p => p.Match.DnaShared ?? 0).FirstOrDefault();
         return best.ProfileName is null
             ? (null, null)
-            : ((double?)best.Match.DnaShared, ctx.SourceName(best.Match.DataSource));
+            : (best.Match.DnaShared, ctx.SourceName(best.Match.DataSource));
     }
 
     public static ToolDefinition GetCommonAncestors => new(
