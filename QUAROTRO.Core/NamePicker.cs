@@ -37,7 +37,7 @@ public sealed class NamePicker
         // calls.
         if (partial.Length < 2) return Array.Empty<NameSuggestion>();
 
-        var scored = new List<(NameSuggestion s, double DnaShared)>();
+        var scored = new List<(NameSuggestion Suggestion, double DnaShared)>();
         // Up to 40 candidates are scored. The list is cut to perGroup only after sorting by shared
         // cM.
         foreach (var id in _session.Matcher.Suggest(partial, 40))
@@ -49,7 +49,7 @@ public sealed class NamePicker
             var profiles = await _session.Store.GetMatchProfilesAsync(id, ct).ConfigureAwait(false);
             // With no match profiles, this is the default tuple: label is null and match is not
             // read below.
-            var (_, label, match) = profiles.OrderByDescending(p => p.Item3.DnaShared ?? 0).FirstOrDefault();
+            var (_, label, match) = profiles.OrderByDescending(p => p.Match.DnaShared ?? 0).FirstOrDefault();
             var source = label == null ? null : SourceName(match.DataSource);
 
             var detail = label != null
@@ -62,7 +62,7 @@ public sealed class NamePicker
                 label != null ? match.DnaShared ?? 0 : -1));
         }
 
-        var matches = scored.OrderByDescending(m => m.DnaShared).Take(perGroup).Select(m => m.s).ToList();
+        var matches = scored.OrderByDescending(m => m.DnaShared).Take(perGroup).Select(m => m.Suggestion).ToList();
 
         // Tree people are appended after the matches. Each group is capped at perGroup, so there
         // are at most 2 × perGroup rows.

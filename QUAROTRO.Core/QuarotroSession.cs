@@ -74,11 +74,11 @@ public sealed class QuarotroSession : IAsyncDisposable
             if (!reader.Read()) return false;
             // SUM over no matching rows gives NULL, so a database with no tables counts as zero
             // here.
-            long gatherAnchors = reader.IsDBNull(0) ? 0 : reader.GetInt64(0);
-            long proofTables = reader.IsDBNull(1) ? 0 : reader.GetInt64(1);
-            // A file with Person, ProfileToRelative and MH_Match gives anchors 2 and stays GDAT. A
-            // file with only DNA_Kits gives anchors 0 and proof 1, so it is Gather.
-            return proofTables > 0 && gatherAnchors < 2;
+            long gdatTables = reader.IsDBNull(0) ? 0 : reader.GetInt64(0);
+            long gatherTables = reader.IsDBNull(1) ? 0 : reader.GetInt64(1);
+            // A file with Person, ProfileToRelative and MH_Match has both GDAT tables and stays GDAT.
+            // A file with only DNA_Kits has no GDAT table and one Gather table, so it is Gather.
+            return gatherTables > 0 && gdatTables < 2;
         }
         catch (SqliteException)
         {
@@ -100,12 +100,12 @@ public sealed class QuarotroSession : IAsyncDisposable
 
             // Names in the fixed prompt text (system prompt + tool schemas) must reach the
             // model verbatim, so the dictionary drops any entry that's part of that text.
-            var owningText = QUAROTRO.Core.Ai.SystemPromptBuilder.Build(policy, store) + "\n"
-                + string.Join("\n", QUAROTRO.Core.Tools.ToolRegistry.AllTools.Select(
+            var fixedPromptText = SystemPromptBuilder.Build(policy, store) + "\n"
+                + string.Join("\n", ToolRegistry.AllTools.Select(
                     t => $"{t.Name} {t.Description} {t.InputSchema.GetRawText()}"));
             // This must run before the matcher, guard and scrubber are built from the dictionary,
             // so that they all see the trimmed entries.
-            names.RemoveEntriesFoundIn(owningText);
+            names.RemoveEntriesFoundIn(fixedPromptText);
 
             var matcher = new NameMatcher(names.FullNames);
             map = PseudonymMap.Open(store.FilePath, mapsDirectory);

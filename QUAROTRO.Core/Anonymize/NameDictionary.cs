@@ -108,7 +108,7 @@ public sealed class NameDictionary
     public void AddPlace(string? place) => AddEntry(place ?? string.Empty);
 
     /// <summary>Every known full name (normalized) with the person it names, once per person.</summary>
-    public IEnumerable<(string DisplayName, long PersonId)> FullNames =>
+    public IEnumerable<(string Name, long PersonId)> FullNames =>
         _fullNameToPersonIds.SelectMany(kv => kv.Value.Select(id => (kv.Key, id)));
 
     /// <summary>

@@ -281,10 +281,10 @@ public static class ClusterBriefing
     internal static IEnumerable<(string KeyA, string KeyB, int Chr, double From, double To)> Overlaps(
         IReadOnlyList<ClusterSegment> segments)
     {
-        var found = new List<(string, string, int, double, double)>();
-        foreach (var segment in segments.GroupBy(s => s.Chromosome))
+        var found = new List<(string KeyA, string KeyB, int Chr, double From, double To)>();
+        foreach (var chromosome in segments.GroupBy(s => s.Chromosome))
         {
-            var sorted = segment.OrderBy(s => s.Start).ToList();
+            var sorted = chromosome.OrderBy(s => s.Start).ToList();
             for (int i = 0; i < sorted.Count; i++)
             {
                 // The loop stops at the first segment starting at or after segment i's end.
@@ -300,10 +300,10 @@ public static class ClusterBriefing
                     var from = sorted[j].Start;
                     var to = Math.Min(sorted[i].End, sorted[j].End);
                     // A span of zero or negative width is not recorded as an overlap.
-                    if (to > from) found.Add((sorted[i].MemberKey, sorted[j].MemberKey, segment.Key, from, to));
+                    if (to > from) found.Add((sorted[i].MemberKey, sorted[j].MemberKey, chromosome.Key, from, to));
                 }
             }
         }
-        return found.OrderByDescending(o => o.Item5 - o.Item4);
+        return found.OrderByDescending(o => o.To - o.From);
     }
 }

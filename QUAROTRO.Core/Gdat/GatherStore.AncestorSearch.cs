@@ -6,7 +6,7 @@ namespace QUAROTRO.Core.Gdat;
 
 public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 {
-    // ---------------- read: survivors ----------------
+    // ---------------- ancestor search ----------------
 
     public Task<(IReadOnlyList<AncestorSearchRow> Rows, long Total)> SearchAncestorsAsync(
         string? surname, string? place, long? birthYearFrom, long? birthYearTo, long? profileId,
@@ -31,16 +31,16 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
                 """;
             // Wildcards in the input are escaped so it matches as literal text anywhere in either
             // place.
-            var place_like = place is null ? null : "%" + EscapeLike(place) + "%";
+            var placeLike = place is null ? null : "%" + EscapeLike(place) + "%";
             // A profile narrows the search to that kit's matches; an unknown profile is an error.
             string? kitKey = profileId is { } pid
                 ? (_profileToKit.GetValueOrDefault(pid) ?? throw new Tools.ToolArgumentException("profile not found")).Key
                 : null;
-            var args = new { surname, placeLike = place_like, birthYearFrom, birthYearTo,
+            var args = new { surname, placeLike, birthYearFrom, birthYearTo,
                              kitKey, offset, limit, personName = personName?.Trim().ToLowerInvariant(), personBirthYear };
             const string YearExpr = "CAST(substr(TRIM(t.birthdate), -4) AS INTEGER)";
             // Ties on year are broken by match and position so that paging stays stable.
-            var srows = (await conn.QueryAsync(
+            var rows = (await conn.QueryAsync(
                 $"""
                 SELECT t.matchid AS MatchKey, CAST(t.relid AS INTEGER) AS Seq, t.given AS Given,
                        t.surname AS Surname, {YearExpr} AS BirthYear, t.birthplace AS BirthPlace,
@@ -61,7 +61,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
                 }).Where(r => r.OwnerRelativeId != 0).ToList();
             // The same filter and arguments make this count cover the same set as the paged rows.
             var total = await conn.ExecuteScalarAsync<long>("SELECT COUNT(*) " + From, args);
-            return (srows, total);
+            return (rows, total);
         }, ct);
 
     /// <summary>A read over the Ancestry tree tables; a database without them has no trees to search.</summary>

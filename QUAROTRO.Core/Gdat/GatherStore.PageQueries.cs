@@ -13,9 +13,9 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
             return new MatchRow(
                 Owner.IdFor(Kit.Source, (string)r.MatchKey).GetValueOrDefault(),
                 NormalizeSex((string)r.Sex),
-                global::Gdat.Data.SqlConvert.NullableDouble(r.SharedCm),
-                global::Gdat.Data.SqlConvert.NullableDouble(r.LargestCm),
-                global::Gdat.Data.SqlConvert.NullableLong(r.Segments),
+                SqlConvert.NullableDouble(r.SharedCm),
+                SqlConvert.NullableDouble(r.LargestCm),
+                SqlConvert.NullableLong(r.Segments),
                 null,
                 (string)r.Side,
                 null,
@@ -37,7 +37,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
     private sealed class IcwPageQuery
     {
-        public (string, string)? sql;
+        public (string Select, string From)? sql;
 
         public GatherStore.Entity Subject;
 
@@ -60,7 +60,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
             // SharedCm and Segments can come from different source rows.
             var deduped =
                 $"SELECT OtherKey, MAX(CAST(SharedCm AS REAL)) AS SharedCm, MAX(Segments) AS Segments\r\n" +
-                $"FROM ({sql.Value.Item1} {sql.Value.Item2})\r\n" +
+                $"FROM ({sql.Value.Select} {sql.Value.From})\r\n" +
                 "GROUP BY OtherKey";
 
             var args = new { key = Subject.Key, minCm, offset, limit };
@@ -86,7 +86,7 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
 
     private sealed class SegmentPageQuery
     {
-        public (string, string, string, string, string)? sql;
+        public (string Select, string From, string MatchKeyCol, string KitKeyCol, string Chromosome)? sql;
 
         public GatherStore.Entity Subject;
 
@@ -106,11 +106,11 @@ public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable
         {
             // A null @chr matches every chromosome. The chromosome column is cast so stored text
             // compares as a number.
-            var fromWhere = $"{sql.Value.Item2} WHERE {sql.Value.Item3} = @key AND (@chr IS NULL OR CAST({sql.Value.Item5} AS INTEGER) = @chr)";
+            var fromWhere = $"{sql.Value.From} WHERE {sql.Value.MatchKeyCol} = @key AND (@chr IS NULL OR CAST({sql.Value.Chromosome} AS INTEGER) = @chr)";
 
             var args = new { key = Subject.Key, chr = Chromosome, offset, limit };
             var data = await conn.QueryAsync(
-                $"{sql.Value.Item1} {fromWhere} ORDER BY CAST({sql.Value.Item5} AS INTEGER), CAST(StartPoint AS REAL) LIMIT @limit OFFSET @offset",
+                $"{sql.Value.Select} {fromWhere} ORDER BY CAST({sql.Value.Chromosome} AS INTEGER), CAST(StartPoint AS REAL) LIMIT @limit OFFSET @offset",
                 args);
 
             var rows = data

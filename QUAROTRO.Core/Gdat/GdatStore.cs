@@ -55,11 +55,11 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
         }
         // pass 2: identifying strings in the database (contact details, tree ids, surname
         // lists, match keys and names, relative links, ancestor names and places).
-        var contact = await _db.ReadAsync(async conn =>
+        var identifying = await _db.ReadAsync(async conn =>
         {
             // Rows where every identifying column is null are skipped in SQL, but single columns
             // in the returned rows can still be null.
-            var cRows = (await conn.QueryAsync<(string? ContactName, string? ContactEmail, string? ContactPhone,
+            var contactRows = (await conn.QueryAsync<(string? ContactName, string? ContactEmail, string? ContactPhone,
                 string? WikiTreeId, string? FamilySearchId, string? SurnameList)>(
                 """
                 SELECT ContactName, ContactEmail, ContactPhone, WikiTreeId, FamilySearchId, SurnameList
@@ -67,7 +67,7 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
                 WHERE ContactName IS NOT NULL OR ContactEmail IS NOT NULL OR ContactPhone IS NOT NULL
                    OR WikiTreeId IS NOT NULL OR FamilySearchId IS NOT NULL OR SurnameList IS NOT NULL
                 """)).ToList();
-            var mKeys = (await conn.QueryAsync<(string MatchKey, string MatchName)>(
+            var matchKeys = (await conn.QueryAsync<(string MatchKey, string MatchName)>(
                 "SELECT MatchKey, MatchName FROM MatchKeys")).ToList();
             var urls = (await conn.QueryAsync<string?>("SELECT TheURL FROM RelativeLinks WHERE TheURL IS NOT NULL")).ToList();
             // GROUP BY returns each name and surname pair once, however many tree entries repeat
@@ -78,10 +78,10 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
             // once.
             var places = (await conn.QueryAsync<string>(
                 "SELECT DISTINCT BirthPlace FROM Ahnentafels UNION SELECT DISTINCT DeathPlace FROM Ahnentafels")).ToList();
-            return (cRows, mKeys, urls, ahnNames, places);
+            return (contactRows, matchKeys, urls, ahnNames, places);
         }, ct);
-        foreach (var p in contact.places) dict.AddPlace(p);
-        foreach (var row in contact.cRows)
+        foreach (var p in identifying.places) dict.AddPlace(p);
+        foreach (var row in identifying.contactRows)
         {
             dict.AddEntry(row.ContactName);
             dict.AddEntry(row.ContactEmail);
@@ -92,9 +92,9 @@ public sealed class GdatStore : IQuarotroStore, IAsyncDisposable
                 foreach (var s in row.SurnameList.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     dict.AddSurname(s);
         }
-        foreach (var row in contact.mKeys) { dict.AddEntry(row.MatchKey); dict.AddEntry(row.MatchName); }
-        foreach (var url in contact.urls) dict.AddEntry(url);
-        foreach (var row in contact.ahnNames) { dict.AddEntry(row.Name); dict.AddSurname(row.Surname); }
+        foreach (var row in identifying.matchKeys) { dict.AddEntry(row.MatchKey); dict.AddEntry(row.MatchName); }
+        foreach (var url in identifying.urls) dict.AddEntry(url);
+        foreach (var row in identifying.ahnNames) { dict.AddEntry(row.Name); dict.AddSurname(row.Surname); }
         // the database's own path and file name, which often embed the person's name
         dict.AddEntry(Path.GetFullPath(_db.FilePath));
         dict.AddEntry(Path.GetFileName(_db.FilePath));

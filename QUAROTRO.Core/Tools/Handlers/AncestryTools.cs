@@ -88,10 +88,10 @@ internal static class AncestryTools
             (string Name, long? BirthYear)? ancestor = null;
             // An ancestor token that does not resolve throws instead of silently searching without
             // that filter.
-            if (Args.OptString(args, "ancestor") is { } at)
+            if (Args.OptString(args, "ancestor") is { } ancestorToken)
             {
-                ancestor = ctx.ResolveTreePerson(at)
-                    ?? throw new ToolArgumentException($"'{at}' is not a known [A…] ancestor token");
+                ancestor = ctx.ResolveTreePerson(ancestorToken)
+                    ?? throw new ToolArgumentException($"'{ancestorToken}' is not a known [A…] ancestor token");
             }
 
             // At least one real filter is required. A profile alone would list every ancestor in
@@ -195,15 +195,15 @@ internal static class AncestryTools
                 {
                     // A person missing from Persons still yields a row, with sex, years and
                     // isTreeAncestor left null.
-                    var det = ctx.Persons.Find(r.PersonId);
+                    var person = ctx.Persons.Find(r.PersonId);
                     return new
                     {
                         token = ctx.Anonymizer.PersonToken(r.PersonId),
                         matchedBy = r.MatchedBy,
-                        isTreeAncestor = det?.IsTreeAncestor,
-                        sex = det?.Sex,
-                        birthYear = det?.BirthYear,
-                        deathYear = det?.DeathYear,
+                        isTreeAncestor = person?.IsTreeAncestor,
+                        sex = person?.Sex,
+                        birthYear = person?.BirthYear,
+                        deathYear = person?.DeathYear,
                         topSharedCm = r.Cm,
                         source = r.Source
                     };
@@ -214,14 +214,14 @@ internal static class AncestryTools
             // individual, not different relations: say so, so the model answers once rather
             // than asking which record of the same man.
             var closeNames = matches.Where(m => m.IsClose)
-                .Select(by => NameMatcher.NameKey(ctx.Persons.Find(by.PersonId)?.Name))
+                .Select(m => NameMatcher.NameKey(ctx.Persons.Find(m.PersonId)?.Name))
                 .Distinct()
                 .ToList();
             // This is set only when there is no clear single match, more than one close match, and
             // every close match reduces to the same name key.
             bool sameName = single is null
                 && closeNames.Count == 1
-                && matches.Count(cm => cm.IsClose) > 1;
+                && matches.Count(m => m.IsClose) > 1;
 
             // The note follows a fixed order: no rows, then a single match, then the same-name
             // case, then several people.
@@ -344,8 +344,7 @@ internal static class AncestryTools
                 })
             };
         },
-        false,
-        true);
+        RequiresAncestorHubs: true);
 
     public static ToolDefinition GetNotes => new(
         Name: "get_notes",
