@@ -102,7 +102,7 @@ namespace QUAROTRO.Core.Ai
                         // buffer is parsed as "{}" rather than passed to JsonDocument.Parse, which
                         // rejects empty text.
                         var jsonText = inputJsonBuffer.Length > 0 ? inputJsonBuffer.ToString() : "{}";
-                        using var doc = System.Text.Json.JsonDocument.Parse(jsonText);
+                        using var doc = JsonDocument.Parse(jsonText);
                         // Clone detaches the element from the JsonDocument, so the arguments stay
                         // readable in the block list and the event independently of that document.
                         var elem = doc.RootElement.Clone();
@@ -150,7 +150,7 @@ namespace QUAROTRO.Core.Ai
             {
                 Name = def.Name,
                 Description = def.Description,
-                InputSchema = new Anthropic.Models.Messages.InputSchema { Properties = props, Required = required },
+                InputSchema = new A.InputSchema { Properties = props, Required = required },
             };
         }
 

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
 using QUAROTRO.Core.Privacy;
 using QUAROTRO.Core.Tools;
 
@@ -32,7 +33,7 @@ public sealed class OllamaBackend : IChatBackend
         using var resp = await _http.GetAsync(new Uri(_baseUrl, "api/tags"), ct).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
         var json = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
         return doc.RootElement.GetProperty("models").EnumerateArray()
                   .Select(m => new ModelInfo(m.GetProperty("name").GetString()!))
                   .ToList();
@@ -40,7 +41,7 @@ public sealed class OllamaBackend : IChatBackend
 
     public async IAsyncEnumerable<ChatStreamEvent> StreamTurnAsync(
         ChatTurnRequest request,
-        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
+        [EnumeratorCancellation] CancellationToken ct = default)
     {
         var body = new
         {
@@ -57,13 +58,13 @@ public sealed class OllamaBackend : IChatBackend
 
         using var msg = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUrl, "api/chat"))
         {
-            Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json")
+            Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
         };
 
         using var resp = await _http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
 
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         var blocks = new List<ChatBlock>();
         int toolIdx = 0;
         long promptTokens = 0, evalTokens = 0;
@@ -78,12 +79,12 @@ public sealed class OllamaBackend : IChatBackend
 
             // Each non-blank line must be one complete JSON object; a malformed line throws and
             // ends the enumeration.
-            using var doc = System.Text.Json.JsonDocument.Parse(line);
+            using var doc = JsonDocument.Parse(line);
             var root = doc.RootElement;
 
             if (root.TryGetProperty("message", out var m))
             {
-                if (m.TryGetProperty("content", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.String)
+                if (m.TryGetProperty("content", out var c) && c.ValueKind == JsonValueKind.String)
                 {
                     var text = c.GetString();
                     // Empty chunks produce no TextDelta.
@@ -99,7 +100,7 @@ public sealed class OllamaBackend : IChatBackend
                         // Clone is required because doc is disposed at the end of each line's
                         // iteration. Missing arguments become an empty object.
                         var fargs = fn.TryGetProperty("arguments", out var fa)
-                                    ? fa.Clone() : System.Text.Json.JsonDocument.Parse("{}").RootElement.Clone();
+                                    ? fa.Clone() : JsonDocument.Parse("{}").RootElement.Clone();
                         // Ids are numbered from call_0 within each turn, so the same id recurs in
                         // every turn; any id in the response is ignored.
                         var id = $"call_{toolIdx++}";
@@ -108,11 +109,11 @@ public sealed class OllamaBackend : IChatBackend
                     }
             }
 
-            if (root.TryGetProperty("done", out var done) && done.ValueKind == System.Text.Json.JsonValueKind.True)
+            if (root.TryGetProperty("done", out var done) && done.ValueKind == JsonValueKind.True)
             {
-                if (root.TryGetProperty("prompt_eval_count", out var pe) && pe.ValueKind == System.Text.Json.JsonValueKind.Number)
+                if (root.TryGetProperty("prompt_eval_count", out var pe) && pe.ValueKind == JsonValueKind.Number)
                     promptTokens = pe.GetInt64();
-                if (root.TryGetProperty("eval_count", out var ec) && ec.ValueKind == System.Text.Json.JsonValueKind.Number)
+                if (root.TryGetProperty("eval_count", out var ec) && ec.ValueKind == JsonValueKind.Number)
                     evalTokens = ec.GetInt64();
                 // Lines after the done object are never read.
                 break;

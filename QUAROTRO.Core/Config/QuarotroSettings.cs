@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using QUAROTRO.Core.Ai;
 using QUAROTRO.Core.Anonymize;
 
 namespace QUAROTRO.Core.Config;
@@ -70,7 +71,7 @@ public sealed class QuarotroSettings
     /// environment wins so a shell session can always override the config file.</summary>
     public string? EffectiveApiKey(string providerKey)
     {
-        string? envVar = QUAROTRO.Core.Ai.AiProviders.Get(providerKey)?.KeyEnvVar;
+        string? envVar = AiProviders.Get(providerKey)?.KeyEnvVar;
         if (envVar is not null)
         {
             string? fromEnv = Environment.GetEnvironmentVariable(envVar);
@@ -129,7 +130,7 @@ public sealed class QuarotroSettings
         {
             "custom" => OpenAiBaseUrl,
             "ollama" => OllamaBaseUrl,
-            _ => QUAROTRO.Core.Ai.AiProviders.Get(providerKey)?.BaseUrl,
+            _ => AiProviders.Get(providerKey)?.BaseUrl,
         };
     }
 
@@ -159,7 +160,7 @@ public sealed class QuarotroSettings
         }
         // A value equal to the provider's built-in default is dropped rather than stored, so a
         // later change to that default still applies.
-        if (string.IsNullOrEmpty(baseUrl) || baseUrl == QUAROTRO.Core.Ai.AiProviders.Get(providerKey)?.BaseUrl)
+        if (string.IsNullOrEmpty(baseUrl) || baseUrl == AiProviders.Get(providerKey)?.BaseUrl)
         {
             ProviderBaseUrls.Remove(providerKey);
             return;

@@ -1,4 +1,5 @@
 using Dapper;
+using Gdat.Data;
 
 namespace QUAROTRO.Core.Gdat;
 
@@ -103,13 +104,13 @@ public sealed partial class QuarotroQueries
                     "LIMIT @limit OFFSET @offset", args))
                     .Select(r => new AncestorSearchRow(
                         (long)r.OwnerRelativeId,
-                        global::Gdat.Data.SqlConvert.Long(r.Seq),
+                        SqlConvert.Long(r.Seq),
                         (string?)r.Name,
                         (string?)r.Surname,
                         (string?)r.Sex,
-                        global::Gdat.Data.SqlConvert.NullableLong(r.BirthYear),
+                        SqlConvert.NullableLong(r.BirthYear),
                         (string?)r.BirthPlace,
-                        global::Gdat.Data.SqlConvert.NullableLong(r.DeathYear),
+                        SqlConvert.NullableLong(r.DeathYear),
                         (string?)r.DeathPlace))
                     .ToList();
 
