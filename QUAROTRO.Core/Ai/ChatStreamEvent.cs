@@ -4,9 +4,9 @@ using System.Text.Json;
 namespace QUAROTRO.Core.Ai;
 
 /// <summary>
-/// Events emitted by <see cref="LlmGateway.AnthropicToolLoopAsync"/> via its
+/// Events emitted by <see cref="IChatBackend.StreamTurnAsync"/> via its
 /// streaming <c>IAsyncEnumerable&lt;ChatStreamEvent&gt;</c> return. Callers that
-/// want live progress (e.g. the chat panel on Ask Demand) iterate the loop with
+/// want live progress (e.g. <see cref="ChatSession"/>) iterate the turn with
 /// <c>await foreach</c> and pattern-match on the concrete type; callers that
 /// only want the final result discard the stream and rely on the terminal
 /// <see cref="TurnCompleted"/> event.
@@ -22,16 +22,16 @@ public abstract record ChatStreamEvent
 
     /// <summary>
     /// The model just emitted a tool_use block. The loop will dispatch this
-    /// through <see cref="LlmGateway.DispatchConnectToolAsync"/> and feed the
+    /// through <see cref="Tools.ToolRegistry.ExecuteAsync"/> and feed the
     /// result back on the next round-trip; this event fires before dispatch so
-    /// callers can show "calling diagram.add_node…" progress.
+    /// callers can show "calling get_matches…" progress.
     /// </summary>
     public sealed record ToolCallRequested(string Id, string Name, JsonElement Arguments)
         : ChatStreamEvent;
 
     /// <summary>
-    /// One Anthropic round-trip completed. Emitted exactly once per
-    /// <see cref="LlmGateway.AnthropicToolLoopAsync"/> call, immediately before
+    /// One model round-trip completed. Emitted exactly once per
+    /// <see cref="IChatBackend.StreamTurnAsync"/> call, immediately before
     /// the stream closes. Carries the final stop_reason + assistant blocks +
     /// usage so callers that only listened for live deltas can still finish the
     /// turn without buffering the entire stream themselves.

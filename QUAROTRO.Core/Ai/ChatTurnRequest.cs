@@ -4,10 +4,10 @@ namespace QUAROTRO.Core.Ai;
 
 /// <summary>
 /// One turn's worth of input. The provider doesn't own conversation state — it's just
-/// reading this and asking Claude.
+/// reading this and asking the model.
 ///
 /// `Tools` is the model-facing surface. The provider converts it to whatever wire shape
-/// Claude wants (for now, function-calling tools).
+/// the model wants (for now, function-calling tools).
 /// </summary>
 public sealed record ChatTurnRequest(
     string SystemPrompt,

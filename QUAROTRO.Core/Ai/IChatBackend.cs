@@ -11,7 +11,7 @@ namespace QUAROTRO.Core.Ai;
 /// </summary>
 public interface IChatBackend
 {
-    /// <summary>Stable provider key, e.g. "anthropic", "ollama", "lmstudio".</summary>
+    /// <summary>Provider name, e.g. "Anthropic", "Ollama".</summary>
     string Name { get; }
 
     /// <summary>
@@ -34,8 +34,8 @@ public interface IChatBackend
 
     /// <summary>
     /// One assistant turn, streamed. The final yielded event is always
-    /// <see cref="ChatTurnComplete"/> (success) or <see cref="ChatTurnError"/>.
-    /// A cancelled turn yields neither — the consumer just stops iterating.
+    /// <see cref="ChatStreamEvent.TurnCompleted"/>; a failed turn throws instead.
+    /// A cancelled turn yields no final event — the consumer just stops iterating.
     /// </summary>
     IAsyncEnumerable<ChatStreamEvent> StreamTurnAsync(
         ChatTurnRequest request, CancellationToken ct = default);

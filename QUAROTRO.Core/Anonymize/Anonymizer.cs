@@ -2,8 +2,8 @@ using QUAROTRO.Core.Gdat;
 
 namespace QUAROTRO.Core.Anonymize;
 
-/// The single egress choke point for runtime text. Cluster and Detectives build their prompts
-/// through it, and nothing else is ever allowed to put a name in an answer.
+/// The single egress choke point for runtime text. The tools build their results through it,
+/// and nothing else is ever allowed to put a name in an answer.
 public sealed class Anonymizer
 {
     public Anonymizer(PseudonymMap map, PersonIndex persons, RedactionPolicy policy)

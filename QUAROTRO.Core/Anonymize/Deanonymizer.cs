@@ -6,10 +6,6 @@ using System.Text.RegularExpressions;
 namespace QUAROTRO.Core.Anonymize;
 
 /// <summary>
-/// <para>
-/// <b>Stage 8 — de-anonymization</b>
-/// (<c>AnonymizationCore.md</c> §4 / Stage 8, the mandated pattern).</para>
-///
 /// <para>After the upstream LLM call returns text carrying <c>[P1]</c> /
 /// <c>P1</c> tokens, the Deanonymizer rewrites the real name back in,
 /// <b>using the same pseudonym map the Anonymizer used</b>.
@@ -19,15 +15,14 @@ namespace QUAROTRO.Core.Anonymize;
 ///
 /// <para>Two surfaces, fed identically:</para>
 /// <list type="bullet">
-/// <item><description><see cref="Rewrite(string)"/> — complete answer text
-/// (the whole-response path, <c>AnonymizationCore.md</c> §8).</description>
+/// <item><description><see cref="Rewrite(string, int)"/> — complete answer text
+/// (the whole-response path).</description>
 /// </item>
 /// <item><description><see cref="CreateStreamRewriter()"/> — per-chunk
-/// rewriting for the streamed response, <c>AnonymizationCore.md</c> §7:
-/// "De-anonymization on the streamed path is chunk-level… a
+/// rewriting for the streamed response: a
 /// <c>[P1]</c> token arriving across a chunk boundary must not be missed.
 /// Tokens are shaped to be regex-stable, so a small hold-back buffer
-/// resolves this."</description></item>
+/// resolves this.</description></item>
 /// </list>
 /// </summary>
 /// <remarks>

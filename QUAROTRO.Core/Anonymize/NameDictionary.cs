@@ -7,7 +7,7 @@ namespace QUAROTRO.Core.Anonymize;
 /// Case-insensitive multi-word matcher over a set of known names. Holds
 /// exact person names (with pointers back to the PersonIndex), exact group
 /// and place names, family-name tokens (surname fragments only, for the
-/// "surname-only token" pass - spec § 3.2), and searches raw text for any
+/// "surname-only token" pass), and searches raw text for any
 /// of them with word-boundary awareness.
 /// </summary>
 public sealed class NameDictionary
@@ -66,7 +66,7 @@ public sealed class NameDictionary
     public IReadOnlyList<long>? FindPersonsByFullName(string name) =>
         _fullNameToPersonIds.GetValueOrDefault(NormalizeKey(name));
 
-    /// <summary>True when <paramref name="word"/> is a known family-name token (spec § 3.2).</summary>
+    /// <summary>True when <paramref name="word"/> is a known family-name token.</summary>
     public bool IsKnownSurname(string word) => _surnames.Contains(NormalizeKey(word));
 
     public void AddEntry(string value)

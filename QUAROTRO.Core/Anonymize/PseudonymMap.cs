@@ -29,12 +29,12 @@ public sealed class PseudonymMap : IDisposable
         MapPath = mapPath;
     }
 
-    /// <summary>Open (or create) the drawer for a gdat file. Every run of the same file lands on the same map.</summary>
+    /// <summary>Open (or create) the map for a gdat file. Every run of the same file lands on the same map.</summary>
     public static PseudonymMap Open(string gdatPath, string? mapsDirectory = null)
     {
         mapsDirectory ??= DefaultMapsDirectory();
         Directory.CreateDirectory(mapsDirectory);
-        // The SHA is OF THE FILE PATH (the decision), not of its contents or its folder.
+        // The SHA is OF THE FILE PATH, not of its contents or its folder.
         var fullPath = Path.GetFullPath(gdatPath);
         // The full path string is hashed, so relative and absolute forms of one file share a map,
         // but any other textual difference in the path gives a different map.
@@ -105,7 +105,7 @@ public sealed class PseudonymMap : IDisposable
             ON CONFLICT (Space) DO UPDATE SET NextValue = @v
             """, new { s = space.Letter().ToString(), v = next + 1 }, txn);
 
-        var token = $"{space.Letter()}{next}"; // human-readable, not opaque UUID (5.5)
+        var token = $"{space.Letter()}{next}"; // human-readable, not opaque UUID
         _conn.Execute("""
             INSERT INTO PseudonymMap (Token, Space, IdentityKey, RealValue, CreatedAt)
             VALUES (@token, @s, @key, @real, @now)

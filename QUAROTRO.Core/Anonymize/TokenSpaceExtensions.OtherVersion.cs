@@ -1,6 +1,6 @@
 namespace QUAROTRO.Core.Anonymize;
 
-// Token letters: one letter per token category (spec § 3.2).
+// Token letters: one letter per token category.
 public static class TokenSpaceExtensions
 {
     /// <summary>

@@ -4,7 +4,7 @@ using QUAROTRO.Core.Gdat;
 namespace QUAROTRO.Core.Anonymize;
 
 /// <summary>
-/// Scrubs user-typed text before it leaves (spec § 3.2). A leaked name might
+/// Scrubs user-typed text before it leaves. A leaked name might
 /// originate in a user prompt and must be caught here. Unlike
 /// <see cref="NameDictionary.FindLeak"/>, which only reports a leak, this
 /// pass rewrites the text in place:

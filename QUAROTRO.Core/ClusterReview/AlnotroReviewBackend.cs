@@ -12,7 +12,6 @@ namespace QUAROTRO.Core.ClusterReview;
 
 /// The AlnoTro-hosted review: AlnoTro owns the model, the prompt cache and the cost. Unlike a
 /// local endpoint, the request leaves the computer — so the refusal is hard, naming AlnoTro.
-/// ADR-0005 §7 · spec-7 R23.
 public sealed class AlnotroReviewBackend : IChatBackend, IDisposable
 {
     /// <summary>

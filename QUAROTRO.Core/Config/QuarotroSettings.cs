@@ -6,9 +6,9 @@ using QUAROTRO.Core.Anonymize;
 namespace QUAROTRO.Core.Config;
 
 /// <summary>
-/// User-scoped settings for QUAROTRO: where the extraction brain (<c>Gdat.exe</c>)
-/// lives, which model to ask, where cloud API keys come from, and how aggressively
-/// text is anonymized before it leaves the machine.
+/// User-scoped settings for QUAROTRO: which database was opened last, which model to ask,
+/// where cloud API keys come from, and how aggressively text is anonymized before it leaves
+/// the machine.
 ///
 /// Persisted as JSON in the user's application-data folder.
 /// </summary>
@@ -16,7 +16,7 @@ public sealed class QuarotroSettings
 {
     private const int CurrentVersion = 2;
 
-    /// <summary>Path to the pinned Gdat translator; empty means "find it", see <see cref="GdatLocator"/>.</summary>
+    /// <summary>Path of the database opened last, GDAT or Gather.</summary>
     public string? GdatPath { get; set; }
 
     /// <summary>Model identifier to request.</summary>
@@ -32,10 +32,8 @@ public sealed class QuarotroSettings
     public RedactionLevel RedactionLevel { get; set; }
 
     /// <summary>
-    /// Legal-basis checkbox: may free-text (consult notes, chief complaint) be sent
-    /// to the cloud? Defaults off — the structured history block is what matters,
-    /// and prose is the riskier thing to send. <b>A disclosure/security decision:
-    /// set only with supervising-clinician agreement.</b>
+    /// May free text (the user's research notes) be sent to the cloud? Defaults off —
+    /// the structured match data is what matters, and prose is the riskier thing to send.
     /// </summary>
     public bool SendFreeTextToCloud { get; set; }
 
@@ -189,7 +187,7 @@ public sealed class QuarotroSettings
     /// <summary>Full path of the settings JSON file.</summary>
     public static string SettingsPath => Path.Combine(AppDataDirectory, "settings.json");
 
-    /// <summary>Directory for user-imported maps.</summary>
+    /// <summary>Directory of the pseudonym maps.</summary>
     public static string MapsDirectory => Path.Combine(AppDataDirectory, "maps");
 
     /// <summary>Load settings, falling back to defaults when absent or unreadable.</summary>
@@ -254,9 +252,8 @@ public sealed class QuarotroSettings
 
     /// <summary>The effective redaction policy for one request.</summary>
     /// <param name="realNamesApproved">
-    /// One-shot approval gathered at the send moment: "send real name and address
-    /// for this extraction" in the setup or history review, never a settings
-    /// toggle. The operator decides per case; the default remains pseudonymize.
+    /// True when real names are approved for the endpoint in use (a local one);
+    /// the default remains pseudonymize.
     /// </param>
     public RedactionPolicy ToPolicy(bool realNamesApproved = false) => new()
     {

@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 namespace QUAROTRO.Core.Gdat;
 
 /// <summary>
-/// Read-only partner-DNA data surface over a GDAT SQLite database. Nothing is
+/// Read-only partner-DNA data surface over a Gather SQLite database. Nothing is
 /// ever written to the file.
 /// </summary>
 public sealed partial class GatherStore : IQuarotroStore, IAsyncDisposable

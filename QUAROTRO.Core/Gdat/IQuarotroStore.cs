@@ -21,7 +21,7 @@ public interface IQuarotroStore : System.IAsyncDisposable
     /// Method-2-only queries below return empty for a Method1Tsv store, so check this before
     /// reading an empty result as "no data".
     /// </summary>
-    string Kind { get; }   // Method1Tsv | Method2Db
+    string Kind { get; }   // e.g. "GDAT v3", "AlnoTro gather"
     /// <summary>
     /// When false, GetHubsAsync returns empty, so an empty hub list then does not mean there are no
     /// common ancestors.

@@ -10,7 +10,7 @@ namespace QUAROTRO.Core.Gdat;
 public sealed partial class QuarotroQueries
 {
     /// <summary>
-    /// The ICW row(s) for a pair {idA, idB} in either storage order (ICWs.php).
+    /// The ICW row(s) for a pair {idA, idB} in either storage order.
     /// </summary>
     public Task<IReadOnlyList<IcwRow>> GetIcwPairAsync(
         long idA, long idB, CancellationToken ct = default)
@@ -28,7 +28,7 @@ public sealed partial class QuarotroQueries
                 .ToList(), ct);
 
     /// <summary>
-    /// Paged Matches for one relative (Segments.php segment report), optionally
+    /// Paged Matches for one relative, optionally
     /// filtered to a chromosome, ordered by position. cM/SNPs are raw db strings.
     /// </summary>
     public Task<(IReadOnlyList<SegmentRow> Rows, long TotalCount)> GetSegmentsAsync(

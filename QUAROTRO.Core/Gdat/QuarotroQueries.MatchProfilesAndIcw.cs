@@ -4,14 +4,14 @@ using Gdat.Data;
 namespace QUAROTRO.Core.Gdat;
 
 /// <summary>
-/// QUAROTRO-specific Gedmatch.db queries (spec §2.4, §20.6). All tables and columns
-/// here are server-side (Gedmatch.db) → PascalCase.
+/// QUAROTRO's match-profile and in-common-with reads. All tables and columns here are the GDAT
+/// database's own, in PascalCase.
 /// </summary>
 public sealed partial class QuarotroQueries
 {
     /// <summary>
     /// All of the database owner's matches with one (already-resolved) person —
-    /// the foundation of "common matches" (§13 relationship calculator): kits matched
+    /// the foundation of "common matches": kits matched
     /// with both people = ∩ of the two sets.
     /// </summary>
     public Task<IReadOnlyList<(long ProfileId, string ProfileName, MatchRow Match)>> GetMatchProfilesAsync(

@@ -5,9 +5,9 @@ using Gdat.Data;
 namespace QUAROTRO.Core.Gdat;
 
 /// <summary>
-/// Named, tested queries against the v0.1 read models. Thin over
+/// Named queries against the GDAT tables. Thin over
 /// GdatDatabase — the reads come from here instead of being open-coded at
-/// call sites (unit rule: data access lives behind one seam).
+/// call sites.
 /// </summary>
 public sealed partial class QuarotroQueries
 {

@@ -35,11 +35,9 @@ public sealed class GuardingHttpHandler : DelegatingHandler
     }
 
     /// <summary>
-    /// A loopback destination means the "request" never leaves the machine — it is the
-    /// MCP protocol talking to our own in-process tool server (see PlatformTransport).
-    /// No PII reaches the cloud from it: what the assistant forwards to Anthropic is
-    /// guarded separately, at the outbound JSON-RPC writer, and the tool results it
-    /// sees there are anonymized.
+    /// A loopback destination means the request never leaves the machine, as with a
+    /// local Ollama. What the assistant sends to a cloud model is guarded separately:
+    /// the chat loop scans every payload before it goes out.
     /// </summary>
     public static bool IsLocalHost(Uri? uri)
     {
