@@ -456,7 +456,7 @@ public sealed class NameMatcher
 
     private static Dictionary<string, int[]> LoadNicknames()
     {
-        var temp = new Dictionary<string, List<int>>(StringComparer.Ordinal);
+        var groupsOfWord = new Dictionary<string, List<int>>(StringComparer.Ordinal);
         using var stream = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("QUAROTRO.Core.nicknames.txt");
         // Without the resource the map is empty and nickname readings never occur.
@@ -471,12 +471,12 @@ public sealed class NameMatcher
             foreach (var word in line.Split(',', StringSplitOptions.RemoveEmptyEntries |
                                                  StringSplitOptions.TrimEntries))
             {
-                if (!temp.TryGetValue(word, out var list)) temp[word] = list = new List<int>();
+                if (!groupsOfWord.TryGetValue(word, out var list)) groupsOfWord[word] = list = new List<int>();
                 // A word on several lines belongs to all of those groups.
                 list.Add(group);
             }
             group++;
         }
-        return temp.ToDictionary(kv => kv.Key, kv => kv.Value.ToArray(), StringComparer.Ordinal);
+        return groupsOfWord.ToDictionary(kv => kv.Key, kv => kv.Value.ToArray(), StringComparer.Ordinal);
     }
 }
